@@ -167,8 +167,8 @@ namespace TabbyCat
             Point3d[] ptArray = MeshVerticesAsPoint3dArray(m);
             int[][] facesIdx = MeshTrianglesAsIndexArray(m);
 
-            _pressureGoal = new Pressure(ptArray, pressure);
-            _goals.Add(_pressureGoal);
+            foreach (int[] f in facesIdx)
+                _goals.Add(_pressureGoal = Helpers.InflateSolverGoals.PressureTriangle(ptArray, f[0], f[1], f[2], pressure));
 
             HashSet<int> anchorIdxSet = new HashSet<int>();
 
@@ -190,7 +190,7 @@ namespace TabbyCat
             foreach (var i in anchorIdxSet)
             {
                 var p = m.Vertices[i];
-                _goals.Add(new Anchor(p, i));
+                _goals.Add(Helpers.InflateSolverGoals.FixedAnchor(i, p));
             }
 
             log = $"TopoEdges:{m.TopologyEdges.Count}; Anchors:{anchorIdxSet.Count}; Pressure:{pressure}; kL:{kL}";

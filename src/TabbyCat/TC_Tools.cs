@@ -227,6 +227,9 @@ namespace TabbyCat
             Curve[] segs;
             if (ends == 1) // miter
             {
+                double cut = Helpers.GeometryHelpers.ComputeMiterCutLength(p0.DistanceTo(p1), p0.DistanceTo(q0));
+                var along = q1 - q0; along.Unitize();
+                q0 += along * cut; q1 -= along * cut;
                 segs = new Curve[]
                 {
                     new LineCurve(p0, p1),
@@ -364,22 +367,8 @@ namespace TabbyCat
                     var pair = M.TopologyEdges.GetTopologyVertices(ei);
                     int[] A = M.TopologyVertices.MeshVertexIndices(pair.I);
                     int[] B = M.TopologyVertices.MeshVertexIndices(pair.J);
-                    if (A == null || B == null || A.Length == 0 || B.Length == 0) continue;
-
-                    int p1 = -1, p2 = -1;
-                    double best = double.PositiveInfinity;
-                    foreach (var ia in A)
-                    {
-                        if (ia < 0 || ia > nMax) continue;
-                        foreach (var ib in B)
-                        {
-                            if (ib < 0 || ib > nMax) continue;
-                            if (ia == ib) continue;
-                            double d2 = verts[ia].DistanceToSquared(verts[ib]);
-                            if (d2 > 1e-18 && d2 < best) { best = d2; p1 = ia; p2 = ib; }
-                        }
-                    }
-                    if (p1 < 0 || p2 < 0) continue;
+                    if (!Helpers.GeometryHelpers.TryPickClosestDistinctPair(A, B, nMax, (ia, ib) => verts[ia].DistanceToSquared(verts[ib]),
+                        out int p1, out int p2, out double best)) continue;
 
                     double r = Math.Sqrt(best);
                     goals.Add(new Spring(p1, p2, r, kL));
