@@ -230,18 +230,16 @@ namespace Rhino.Geometry
             // The nearest vertex distance bounds the search; pairs of segments whose boxes lie farther apart are skipped.
             double bound = Math.Min(ab.VertexMin, ba.VertexMin) * (1 + 1e-9) + 1e-12;
             minDistance = double.MaxValue;
-            for (int i = 0; i + 1 < curveA.P.Count; i++)
-                for (int j = 0; j + 1 < curveB.P.Count; j++)
+            foreach (var (i, j) in NearPairs(curveA.P, curveB.P, false, bound))
+            {
+                double d = SegmentSegment(curveA.P[i], curveA.P[i + 1], curveB.P[j], curveB.P[j + 1], out double s, out double t);
+                if (d < minDistance)
                 {
-                    if (BoxGap(curveA.P[i], curveA.P[i + 1], curveB.P[j], curveB.P[j + 1]) > Math.Min(bound, minDistance)) continue;
-                    double d = SegmentSegment(curveA.P[i], curveA.P[i + 1], curveB.P[j], curveB.P[j + 1], out double s, out double t);
-                    if (d < minDistance)
-                    {
-                        minDistance = d;
-                        minDistanceParameterA = curveA.T0 + sa[i] + s * (sa[i + 1] - sa[i]);
-                        minDistanceParameterB = curveB.T0 + sb[j] + t * (sb[j + 1] - sb[j]);
-                    }
+                    minDistance = d;
+                    minDistanceParameterA = curveA.T0 + sa[i] + s * (sa[i + 1] - sa[i]);
+                    minDistanceParameterB = curveB.T0 + sb[j] + t * (sb[j + 1] - sb[j]);
                 }
+            }
             return true;
         }
 
@@ -249,7 +247,6 @@ namespace Rhino.Geometry
         /// changes (the distance to one segment is convex along a line, so a span whose ends share a nearest segment needs no more work).</summary>
         private static (double Distance, double From, double To, double VertexMin) Directed(Curve a, Curve b, double tol)
         {
-            int nb = b.P.Count - 1;
             var sa = a.Cumulative();
             var sb = b.Cumulative();
             double best = -1, bestFrom = a.T0, bestTo = b.T0, vertexMin = double.MaxValue;
@@ -272,9 +269,15 @@ namespace Rhino.Geometry
                 }
                 return g[k];
             }
-            var all = Enumerable.Range(0, nb).ToArray();
             var near = new double[a.P.Count];
-            for (int i = 0; i < a.P.Count; i++) vertexMin = Math.Min(vertexMin, near[i] = Take(a.P[i], Eval(a.P[i], all), all, a.T0 + sa[i]));
+            for (int i = 0; i < a.P.Count; i++)
+            {
+                // The previous vertex's distance plus the step bounds this one's, which lets most segments of b be skipped by their boxes.
+                double upper = i > 0 ? near[i - 1] + a.P[i].DistanceTo(a.P[i - 1]) : double.MaxValue;
+                near[i] = Nearest(a.P[i], b.P, upper, out int k, out double f);
+                vertexMin = Math.Min(vertexMin, near[i]);
+                if (near[i] > best) { best = near[i]; bestFrom = a.T0 + sa[i]; bestTo = b.T0 + sb[k] + f * (sb[k + 1] - sb[k]); }
+            }
             void Refine(Point3d p0, Point3d p1, double t0, double t1, double[] ga, double[] gb, int[] ks, int depth)
             {
                 double bound = double.MaxValue;
@@ -287,23 +290,51 @@ namespace Rhino.Geometry
                 Refine(p0, pm, t0, tm, ga, gm, ks, depth + 1);
                 Refine(pm, p1, tm, t1, gm, gb, ks, depth + 1);
             }
+            // Only pieces of b within reach of a segment can be nearest to one of its points; a span whose Lipschitz bound stays
+            // below the best so far needs no look at all.
+            var reach = new double[a.P.Count - 1];
+            for (int i = 0; i + 1 < a.P.Count; i++)
+                reach[i] = 0.5 * (near[i] + near[i + 1] + sa[i + 1] - sa[i]) <= best + tol * 0.5 ? -1 : Math.Max(near[i], near[i + 1]) + 0.5 * (sa[i + 1] - sa[i]) + tol;
+            var candidates = new List<int>[a.P.Count - 1];
+            if (reach.Any(r => r >= 0))
+                foreach (var (i, k) in NearPairs(a.P, b.P, false, reach.Max()))
+                    if (BoxGap(a.P[i], a.P[i + 1], b.P[k], b.P[k + 1]) <= reach[i]) (candidates[i] ??= new List<int>()).Add(k);
             for (int i = 0; i + 1 < a.P.Count; i++)
             {
-                // Only pieces of b within reach of this segment can be nearest to one of its points.
-                double reach = Math.Max(near[i], near[i + 1]) + 0.5 * (sa[i + 1] - sa[i]) + tol;
-                var ks = all.Where(k => BoxGap(a.P[i], a.P[i + 1], b.P[k], b.P[k + 1]) <= reach).ToArray();
-                if (ks.Length > 1) Refine(a.P[i], a.P[i + 1], a.T0 + sa[i], a.T0 + sa[i + 1], Eval(a.P[i], ks), Eval(a.P[i + 1], ks), ks, 0);
+                if (candidates[i] == null || candidates[i].Count < 2) continue;
+                var ks = candidates[i].ToArray();
+                Refine(a.P[i], a.P[i + 1], a.T0 + sa[i], a.T0 + sa[i + 1], Eval(a.P[i], ks), Eval(a.P[i + 1], ks), ks, 0);
             }
             return (best, bestFrom, bestTo, vertexMin);
+        }
+
+        /// <summary>Distance from x to a chain with the segment and fraction of the nearest point; upper bounds the answer.</summary>
+        internal static double Nearest(Point3d x, List<Point3d> chain, double upper, out int segment, out double fraction)
+        {
+            double best = double.MaxValue;
+            segment = 0;
+            fraction = 0;
+            for (int k = 0; k + 1 < chain.Count; k++)
+            {
+                Point3d a = chain[k], b = chain[k + 1];
+                double lim = Math.Min(best, upper);
+                if (x.X < Math.Min(a.X, b.X) - lim || x.X > Math.Max(a.X, b.X) + lim || x.Y < Math.Min(a.Y, b.Y) - lim
+                    || x.Y > Math.Max(a.Y, b.Y) + lim || x.Z < Math.Min(a.Z, b.Z) - lim || x.Z > Math.Max(a.Z, b.Z) + lim) continue;
+                double d = PointSegment(x, a, b, out double f);
+                if (d < best) { best = d; segment = k; fraction = f; }
+            }
+            if (best == double.MaxValue) return Nearest(x, chain, double.MaxValue, out segment, out fraction);
+            return best;
         }
 
         /// <summary>Distance from x to segment ab, with the fraction along ab of the nearest point.</summary>
         internal static double PointSegment(Point3d x, Point3d a, Point3d b, out double f)
         {
-            var d = b - a;
-            double l2 = d * d;
-            f = l2 > 0 ? Math.Max(0, Math.Min(1, ((x - a) * d) / l2)) : 0;
-            return x.DistanceTo(a + d * f);
+            double dx = b.X - a.X, dy = b.Y - a.Y, dz = b.Z - a.Z, l2 = dx * dx + dy * dy + dz * dz;
+            f = l2 > 0 ? ((x.X - a.X) * dx + (x.Y - a.Y) * dy + (x.Z - a.Z) * dz) / l2 : 0;
+            f = f < 0 ? 0 : f > 1 ? 1 : f;
+            double ex = a.X + dx * f - x.X, ey = a.Y + dy * f - x.Y, ez = a.Z + dz * f - x.Z;
+            return Math.Sqrt(ex * ex + ey * ey + ez * ez);
         }
 
         /// <summary>Distance from x to the infinite line through a and b (to a itself if they coincide).</summary>
@@ -336,6 +367,31 @@ namespace Rhino.Geometry
                 }
             }
             return (p1 + d1 * s).DistanceTo(p2 + d2 * t);
+        }
+
+        /// <summary>Pairs (i, j) of segments of two chains (of one chain with i &lt; j when self) whose bounding boxes come within gap,
+        /// found by sweeping the segments along X.</summary>
+        internal static List<(int A, int B)> NearPairs(List<Point3d> a, List<Point3d> b, bool self, double gap)
+        {
+            var items = new List<(double Min, double Max, int Set, int Index)>();
+            for (int i = 0; i + 1 < a.Count; i++) items.Add((Math.Min(a[i].X, a[i + 1].X), Math.Max(a[i].X, a[i + 1].X), 0, i));
+            if (!self) for (int j = 0; j + 1 < b.Count; j++) items.Add((Math.Min(b[j].X, b[j + 1].X), Math.Max(b[j].X, b[j + 1].X), 1, j));
+            items.Sort((x, y) => x.Min.CompareTo(y.Min));
+            var pairs = new List<(int, int)>();
+            var active = new List<(double Min, double Max, int Set, int Index)>();
+            foreach (var item in items)
+            {
+                active.RemoveAll(x => x.Max < item.Min - gap);
+                foreach (var other in active)
+                {
+                    if (!self && other.Set == item.Set) continue;
+                    int i = self ? Math.Min(item.Index, other.Index) : item.Set == 0 ? item.Index : other.Index;
+                    int j = self ? Math.Max(item.Index, other.Index) : item.Set == 0 ? other.Index : item.Index;
+                    if (BoxGap(a[i], a[i + 1], (self ? a : b)[j], (self ? a : b)[j + 1]) <= gap) pairs.Add((i, j));
+                }
+                active.Add(item);
+            }
+            return pairs;
         }
 
         /// <summary>A lower bound of the distance between two segments from their bounding boxes.</summary>

@@ -428,7 +428,7 @@ namespace Rhino.Geometry
             return X.IncludesParameter(q.X) && Y.IncludesParameter(q.Y) && Z.IncludesParameter(q.Z);
         }
 
-        public Brep ToBrep() => throw new NotSupportedException("stand-in: see issue 4");
+        public Brep ToBrep() => Brep.FromBox(this);
     }
 
     public struct Cylinder
@@ -456,7 +456,7 @@ namespace Rhino.Geometry
         /// <summary>The circle at a height along the axis.</summary>
         public Circle CircleAt(double linearParameter) => new Circle(Circle.Moved(BasePlane, BasePlane.Origin + BasePlane.ZAxis * linearParameter), Radius);
 
-        public Brep ToBrep(bool capBottom, bool capTop) => throw new NotSupportedException("stand-in: see issue 4");
+        public Brep ToBrep(bool capBottom, bool capTop) => Brep.FromCylinder(this, capBottom, capTop);
     }
 
     internal static class ShapeMath
