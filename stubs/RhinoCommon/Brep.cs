@@ -307,18 +307,17 @@ namespace Rhino.Geometry
             && EdgeData.All(e => e.TrimList.Count > 0 && e.IsValid)
             && LoopData.All(LoopClosed);
 
+        /// <summary>Each trim starts, in the face's (u,v) space, where the one before it ends.</summary>
         private static bool LoopClosed(BrepLoop loop)
         {
-            var first = loop.TrimList[0];
-            var start = first.Rev ? first.EdgeRef.PointAtEnd : first.EdgeRef.PointAtStart;
-            var at = start;
-            foreach (var t in loop.TrimList)
+            double k = loop.FaceRef.S.Scale;
+            for (int i = 0; i < loop.TrimList.Count; i++)
             {
-                var s = t.Rev ? t.EdgeRef.PointAtEnd : t.EdgeRef.PointAtStart;
-                if (s.DistanceTo(at) > 1e-6 * (1 + Math.Abs(at.X) + Math.Abs(at.Y) + Math.Abs(at.Z)) && t != first) return false;
-                at = t.Rev ? t.EdgeRef.PointAtStart : t.EdgeRef.PointAtEnd;
+                Point3d a = loop.TrimList[i].PointAtEnd, b = loop.TrimList[(i + 1) % loop.TrimList.Count].PointAtStart;
+                double du = (a.X - b.X) * k, dv = a.Y - b.Y;
+                if (Math.Sqrt(du * du + dv * dv) > 1e-6 * (1 + Math.Abs(a.X * k) + Math.Abs(a.Y))) return false;
             }
-            return at.DistanceTo(start) <= 1e-6 * (1 + Math.Abs(at.X) + Math.Abs(at.Y) + Math.Abs(at.Z));
+            return true;
         }
 
         public Brep DuplicateBrep() => Extract(FaceData).CopyUserStrings<Brep>(this);

@@ -102,42 +102,38 @@ namespace Rhino.Geometry
             var buffered = polygon.Buffer(area > 0 ? -distance : distance, parameters);
             var start = PointAtStart + Left(plane, TangentAt(T0)) * distance;
             var result = new List<Curve>();
-            foreach (var p in PlanarRegions.Polygons(buffered))
+            foreach (var p in PlanarRegions.Polygons(buffered).Where(p => !p.IsEmpty))
                 foreach (var r in new[] { p.Shell }.Concat(p.Holes))
                     if (PlanarRegions.RingToCurve(Refine(r.Coordinates, ring, Math.Abs(distance), tol), plane, z, area > 0, start) is Curve c) result.Add(c);
             return result.Count > 0 ? result.ToArray() : null;
         }
 
         /// <summary>Every point of a true offset lies at the offset distance from the original, but the buffer's chords (its round joins,
-        /// and the joins it leaves out at turns of a few degrees) sag towards it. Chords are split and their midpoints pushed out to the
-        /// distance until they sag less than a quarter of the tolerance. Mitre corners, farther out, stay as they are.</summary>
+        /// and the joins it leaves out at turns of a few degrees) sag towards it. A chord's point nearest to the original (found exactly,
+        /// segment against segment) is pushed out to the distance while it sags by more than a quarter of the tolerance, and both halves
+        /// are looked at again. Mitre corners, farther out, stay as they are.</summary>
         private static List<Coordinate> Refine(Coordinate[] ring, Coordinate[] original, double d, double tol)
         {
-            (double Distance, double X, double Y) Nearest(double x, double y)
-            {
-                (double, double, double) best = (double.MaxValue, x, y);
-                for (int i = 0; i + 1 < original.Length; i++)
-                {
-                    Coordinate a = original[i], b = original[i + 1];
-                    double ex = b.X - a.X, ey = b.Y - a.Y, l2 = ex * ex + ey * ey;
-                    double f = l2 > 0 ? Math.Max(0, Math.Min(1, ((x - a.X) * ex + (y - a.Y) * ey) / l2)) : 0;
-                    double qx = a.X + ex * f, qy = a.Y + ey * f, dist = Math.Sqrt((x - qx) * (x - qx) + (y - qy) * (y - qy));
-                    if (dist < best.Item1) best = (dist, qx, qy);
-                }
-                return best;
-            }
+            var chain = original.Select(c => new Point3d(c.X, c.Y, 0)).ToList();
             var result = new List<Coordinate>();
+            if (ring.Length < 2) return result;
             void Split(Coordinate a, Coordinate b, int depth)
             {
-                double mx = 0.5 * (a.X + b.X), my = 0.5 * (a.Y + b.Y);
-                var (dist, qx, qy) = Nearest(mx, my);
-                if (depth < 16 && dist > 0 && d - dist > tol / 4 && d - dist < 0.1 * d)
+                if (depth >= 10) return;
+                Point3d pa = new Point3d(a.X, a.Y, 0), pb = new Point3d(b.X, b.Y, 0), m = pa, q = pa;
+                double dist = double.MaxValue;
+                for (int k = 0; k + 1 < chain.Count; k++)
                 {
-                    var m = new Coordinate(qx + (mx - qx) * d / dist, qy + (my - qy) * d / dist);
-                    Split(a, m, depth + 1);
-                    result.Add(m);
-                    Split(m, b, depth + 1);
+                    if (BoxGap(pa, pb, chain[k], chain[k + 1]) >= Math.Min(dist, d)) continue;
+                    double dk = SegmentSegment(pa, pb, chain[k], chain[k + 1], out double s, out double t);
+                    if (dk < dist) { dist = dk; m = pa + (pb - pa) * s; q = chain[k] + (chain[k + 1] - chain[k]) * t; }
                 }
+                if (dist <= 0 || d - dist <= tol / 4 || d - dist >= 0.1 * d) return;
+                var pushed = new Coordinate(q.X + (m.X - q.X) * d / dist, q.Y + (m.Y - q.Y) * d / dist);
+                if (pushed.Distance(a) <= 1e-9 || pushed.Distance(b) <= 1e-9) return;
+                Split(a, pushed, depth + 1);
+                result.Add(pushed);
+                Split(pushed, b, depth + 1);
             }
             for (int i = 0; i + 1 < ring.Length; i++)
             {
