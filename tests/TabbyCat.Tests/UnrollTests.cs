@@ -122,23 +122,29 @@ public class UnrollTests
     }
 
     [Fact]
-    public void AutomaticSidesNeedContextAndTabEdgesMustComeFromUnroll()
+    public void AutomaticSidesMoveATabOffAClashingSideAndNeedContextAndUnrollTabEdges()
     {
-        var unroll = Unroll(0);
+        Point3d P(double x, double y, double z = 0) => new(x, y, z);
+        var u = Brep.CreatePlanarBreps(new PolylineCurve(new[] { P(0, 0), P(60, 0), P(60, 60), P(40, 60), P(40, 20), P(20, 20), P(20, 60), P(0, 60), P(0, 0) }), 0.001)![0];
+        var wall = Brep.CreatePlanarBreps(new PolylineCurve(new[] { P(20, 20), P(20, 60), P(20, 60, 30), P(20, 20, 30), P(20, 20) }), 0.001)![0];
+        var unroll = Host.Solve("Unroll Plus", (0, Brep.JoinBreps(new[] { u, wall }, 0.001)!.Single()), (3, false));
         GH_Component Tabs(int edgesOutput, bool auto, bool context)
         {
             var tabs = Host.Create("Seam Aware Tabs");
             GH_Component.Connect(unroll, 0, tabs, 0);
             GH_Component.Connect(unroll, edgesOutput, tabs, 1);
             if (context) GH_Component.Connect(unroll, 1, tabs, 13);
+            tabs.SetInput(2, 25.0);
             tabs.SetInput(14, auto);
             tabs.Solve();
             return tabs;
         }
+        var preferred = Tabs(11, false, false).Values<Curve>(7).Single();
         var compared = Tabs(11, true, true);
         Assert.Empty(compared.Errors());
-        Assert.Equal(7, compared.Values<Curve>(7).Count);
-        Assert.All(compared.Values<Curve>(7), c => Assert.Equal("true", c.GetUserString("TabbyCat.TabOwner")));
+        Assert.Contains("moved tab ownership from side 0:", compared.RuntimeMessages(GH_RuntimeMessageLevel.Remark).Single());
+        var chosen = compared.Values<Curve>(7).Single();
+        Assert.NotEqual(preferred.GetUserString("TabbyCat.SourceFace"), chosen.GetUserString("TabbyCat.SourceFace"));
         Assert.Equal("Automatic sides requires Context edges from Unroll Plus.", Tabs(11, true, false).Errors().Single());
         Assert.Equal("Use the Tab edges output from Unroll Plus, not Panel edges or untagged curves.", Tabs(1, false, false).Errors().Single());
     }
