@@ -20,8 +20,6 @@ public class GH_LooseChunk(string name = "Chunk") : GH_IWriter, GH_IReader
     private readonly Dictionary<string, object> items = new(StringComparer.Ordinal);
 
     public string Name { get; } = name;
-    public int ItemCount => items.Count;
-    public IEnumerable<string> ItemNames => items.Keys;
 
     public void SetBoolean(string itemName, bool value) => items[itemName] = value;
     public void SetString(string itemName, string value) => items[itemName] = value;

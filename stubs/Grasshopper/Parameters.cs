@@ -18,7 +18,6 @@ public class GH_Param(string typeName, string name, string nickName, string desc
     public IList<IGH_Param> Sources { get; } = new List<IGH_Param>();
 
     public void AddSource(IGH_Param source) { if (!Sources.Contains(source)) Sources.Add(source); }
-    public override string ToString() => $"{TypeName} '{Name}' ({NickName})";
 }
 
 /// <summary>A parameter carrying geometry; its data is drawn in the viewport unless Hidden.</summary>

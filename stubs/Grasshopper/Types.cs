@@ -6,7 +6,6 @@ namespace Grasshopper.Kernel.Types;
 /// <summary>Any value a parameter can carry.</summary>
 public interface IGH_Goo
 {
-    bool IsValid { get; }
     /// <summary>The plain value inside the wrapper (Curve, double, string ...).</summary>
     object? ScriptVariable();
 }
@@ -36,7 +35,6 @@ public sealed class GH_String(string value) : GH_Goo<string>(value);
 public sealed class GH_Integer(int value) : GH_Goo<int>(value);
 public sealed class GH_Number(double value) : GH_Goo<double>(value)
 {
-    public override bool IsValid => !double.IsNaN(Value) && !double.IsInfinity(Value);
 }
 public sealed class GH_Boolean(bool value) : GH_Goo<bool>(value);
 /// <summary>Holds any other object (Kangaroo goals, lists ...).</summary>

@@ -80,7 +80,5 @@ namespace Rhino.DocObjects
             using var fonts = new System.Drawing.Text.InstalledFontCollection();
             return fonts.Families.Select(f => f.Name).Distinct().OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToArray();
         }
-
-        public override string ToString() => FaceName;
     }
 }

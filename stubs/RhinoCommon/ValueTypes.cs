@@ -8,19 +8,11 @@ namespace Rhino.Geometry
         public double X, Y, Z;
 
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Point3d(Vector3d v) { X = v.X; Y = v.Y; Z = v.Z; }
-        public Point3d(Point3f p) { X = p.X; Y = p.Y; Z = p.Z; }
 
         public static Point3d Origin => new Point3d(0, 0, 0);
         public static Point3d Unset => new Point3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
 
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
-
-        public double this[int index]
-        {
-            get => index switch { 0 => X, 1 => Y, 2 => Z, _ => throw new IndexOutOfRangeException() };
-            set { switch (index) { case 0: X = value; break; case 1: Y = value; break; case 2: Z = value; break; default: throw new IndexOutOfRangeException(); } }
-        }
 
         public double DistanceToSquared(Point3d other)
         {
@@ -41,22 +33,15 @@ namespace Rhino.Geometry
             X = x; Y = y; Z = z;
         }
 
-        public bool EpsilonEquals(Point3d other, double epsilon) =>
-            Math.Abs(X - other.X) <= epsilon && Math.Abs(Y - other.Y) <= epsilon && Math.Abs(Z - other.Z) <= epsilon;
-
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d a, Point3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Point3d operator -(Point3d p) => new Point3d(-p.X, -p.Y, -p.Z);
         public static Point3d operator *(double t, Point3d p) => new Point3d(t * p.X, t * p.Y, t * p.Z);
-        public static Point3d operator *(Point3d p, double t) => new Point3d(t * p.X, t * p.Y, t * p.Z);
-        public static Point3d operator /(Point3d p, double t) => new Point3d(p.X / t, p.Y / t, p.Z / t);
         public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
         public static implicit operator Point3d(Point3f p) => new Point3d(p.X, p.Y, p.Z);
         public static explicit operator Vector3d(Point3d p) => new Vector3d(p.X, p.Y, p.Z);
-        public static explicit operator Point3d(Vector3d v) => new Point3d(v.X, v.Y, v.Z);
 
         public bool Equals(Point3d other) => this == other;
         public override bool Equals(object? obj) => obj is Point3d p && this == p;
@@ -70,24 +55,17 @@ namespace Rhino.Geometry
 
         public Point3f(float x, float y, float z) { X = x; Y = y; Z = z; }
 
-        public static Point3f Origin => new Point3f(0, 0, 0);
-        public static Point3f Unset => new Point3f(RhinoMath.UnsetSingle, RhinoMath.UnsetSingle, RhinoMath.UnsetSingle);
-        public bool IsValid => RhinoMath.IsValidSingle(X) && RhinoMath.IsValidSingle(Y) && RhinoMath.IsValidSingle(Z);
-
         public double DistanceToSquared(Point3f other)
         {
             double dx = (double)other.X - X, dy = (double)other.Y - Y, dz = (double)other.Z - Z;
             return dx * dx + dy * dy + dz * dz;
         }
 
-        public double DistanceTo(Point3f other) => Math.Sqrt(DistanceToSquared(other));
-
         public static bool operator ==(Point3f a, Point3f b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3f a, Point3f b) => !(a == b);
         public bool Equals(Point3f other) => this == other;
         public override bool Equals(object? obj) => obj is Point3f p && this == p;
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 1031);
-        public override string ToString() => string.Join(",", new[] { X, Y, Z }.Select(v => v.ToString(CultureInfo.InvariantCulture)));
     }
 
     public struct Vector3d : IEquatable<Vector3d>
@@ -97,7 +75,6 @@ namespace Rhino.Geometry
         public double Z { get; set; }
 
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Vector3d(Point3d p) { X = p.X; Y = p.Y; Z = p.Z; }
 
         public static Vector3d Zero => new Vector3d(0, 0, 0);
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
@@ -108,8 +85,6 @@ namespace Rhino.Geometry
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
         public double Length => Len(X, Y, Z);
         public double SquareLength => X * X + Y * Y + Z * Z;
-        public bool IsZero => X == 0 && Y == 0 && Z == 0;
-        public bool IsUnitVector => IsValid && Math.Abs(Length - 1.0) <= RhinoMath.SqrtEpsilon;
 
         public double this[int index]
         {
@@ -141,13 +116,6 @@ namespace Rhino.Geometry
         public bool IsTiny() => IsTiny(RhinoMath.ZeroTolerance);
         public bool IsTiny(double tolerance) => Math.Abs(X) <= tolerance && Math.Abs(Y) <= tolerance && Math.Abs(Z) <= tolerance;
 
-        public bool Reverse()
-        {
-            if (!IsValid) return false;
-            X = -X; Y = -Y; Z = -Z;
-            return true;
-        }
-
         /// <summary>Sets this vector to one perpendicular to <paramref name="other"/> (same choice as Rhino: the two largest components swapped, one negated).</summary>
         public bool PerpendicularTo(Vector3d other)
         {
@@ -168,36 +136,6 @@ namespace Rhino.Geometry
             return a != 0.0;
         }
 
-        /// <summary>1 parallel, -1 anti-parallel, 0 neither (or a zero vector).</summary>
-        public int IsParallelTo(Vector3d other) => IsParallelTo(other, RhinoMath.DefaultAngleTolerance);
-        public int IsParallelTo(Vector3d other, double angleTolerance)
-        {
-            double ll = Length * other.Length;
-            if (!(ll > 0)) return 0;
-            double cos = (this * other) / ll, c = Math.Cos(angleTolerance);
-            return cos >= c ? 1 : cos <= -c ? -1 : 0;
-        }
-
-        public bool IsPerpendicularTo(Vector3d other) => IsPerpendicularTo(other, RhinoMath.DefaultAngleTolerance);
-        public bool IsPerpendicularTo(Vector3d other, double angleTolerance)
-        {
-            double ll = Length * other.Length;
-            if (!(ll > 0)) return false;
-            return Math.Abs((this * other) / ll) <= Math.Sin(angleTolerance);
-        }
-
-        /// <summary>Applies the linear part of the transformation in place.</summary>
-        public void Transform(Transform xform)
-        {
-            double x = xform.M00 * X + xform.M01 * Y + xform.M02 * Z;
-            double y = xform.M10 * X + xform.M11 * Y + xform.M12 * Z;
-            double z = xform.M20 * X + xform.M21 * Y + xform.M22 * Z;
-            X = x; Y = y; Z = z;
-        }
-
-        public bool EpsilonEquals(Vector3d other, double epsilon) =>
-            Math.Abs(X - other.X) <= epsilon && Math.Abs(Y - other.Y) <= epsilon && Math.Abs(Z - other.Z) <= epsilon;
-
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
 
@@ -211,16 +149,6 @@ namespace Rhino.Geometry
             return Math.Acos(dot);
         }
 
-        /// <summary>Signed angle from a to b, seen from the normal of <paramref name="plane"/>, in [0, 2pi).</summary>
-        public static double VectorAngle(Vector3d a, Vector3d b, Plane plane)
-        {
-            double ax = a * plane.XAxis, ay = a * plane.YAxis, bx = b * plane.XAxis, by = b * plane.YAxis;
-            if ((ax == 0 && ay == 0) || (bx == 0 && by == 0)) return RhinoMath.UnsetValue;
-            double angle = Math.Atan2(by, bx) - Math.Atan2(ay, ax);
-            if (angle < 0) angle += 2 * Math.PI;
-            return angle >= 2 * Math.PI ? 0 : angle;
-        }
-
         public static Vector3d operator *(Vector3d v, double t) => new Vector3d(v.X * t, v.Y * t, v.Z * t);
         public static Vector3d operator *(double t, Vector3d v) => new Vector3d(v.X * t, v.Y * t, v.Z * t);
         public static Vector3d operator /(Vector3d v, double t) => new Vector3d(v.X / t, v.Y / t, v.Z / t);
@@ -228,14 +156,12 @@ namespace Rhino.Geometry
         public static Vector3d operator -(Vector3d v) => new Vector3d(-v.X, -v.Y, -v.Z);
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Point3d operator +(Vector3d v, Point3d p) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
 
         public bool Equals(Vector3d other) => this == other;
         public override bool Equals(object? obj) => obj is Vector3d v && this == v;
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 1031);
-        public override string ToString() => ValueFormat.Join(X, Y, Z);
     }
 
     public struct Vector2d : IEquatable<Vector2d>
@@ -244,31 +170,12 @@ namespace Rhino.Geometry
 
         public Vector2d(double x, double y) { X = x; Y = y; }
 
-        public static Vector2d Zero => new Vector2d(0, 0);
-        public double Length => Vector3d.Len(X, Y, 0);
-        public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y);
-
-        public bool Unitize()
-        {
-            double d = Length;
-            if (!IsValid || !(d > 0) || double.IsInfinity(d)) return false;
-            X /= d; Y /= d;
-            return true;
-        }
-
-        public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
-        public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
-        public static Vector2d operator -(Vector2d v) => new Vector2d(-v.X, -v.Y);
-        public static Vector2d operator *(Vector2d v, double t) => new Vector2d(v.X * t, v.Y * t);
-        public static Vector2d operator *(double t, Vector2d v) => new Vector2d(v.X * t, v.Y * t);
-        public static double operator *(Vector2d a, Vector2d b) => a.X * b.X + a.Y * b.Y;
         public static bool operator ==(Vector2d a, Vector2d b) => a.X == b.X && a.Y == b.Y;
         public static bool operator !=(Vector2d a, Vector2d b) => !(a == b);
 
         public bool Equals(Vector2d other) => this == other;
         public override bool Equals(object? obj) => obj is Vector2d v && this == v;
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397);
-        public override string ToString() => ValueFormat.Join(X, Y);
     }
 
     public struct Plane : IEquatable<Plane>
@@ -298,14 +205,7 @@ namespace Rhino.Geometry
             XAxis = x; YAxis = y; ZAxis = z;
         }
 
-        /// <summary>Plane through three points: origin, a point on the X axis, a point in the XY half-plane.</summary>
-        public Plane(Point3d origin, Point3d xPoint, Point3d planePoint) : this(origin, xPoint - origin, planePoint - origin) { }
-
-        public Plane(Plane other) { Origin = other.Origin; XAxis = other.XAxis; YAxis = other.YAxis; ZAxis = other.ZAxis; }
-
         public static Plane WorldXY => Make(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis);
-        public static Plane WorldYZ => Make(Point3d.Origin, Vector3d.YAxis, Vector3d.ZAxis, Vector3d.XAxis);
-        public static Plane WorldZX => Make(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis, Vector3d.YAxis);
         public static Plane Unset => Make(Point3d.Unset, Vector3d.Unset, Vector3d.Unset, Vector3d.Unset);
 
         private static Plane Make(Point3d o, Vector3d x, Vector3d y, Vector3d z) => new Plane { Origin = o, XAxis = x, YAxis = y, ZAxis = z };
@@ -344,20 +244,6 @@ namespace Rhino.Geometry
             return Origin.IsValid && XAxis.IsValid && YAxis.IsValid;
         }
 
-        /// <summary>Coordinates of a world point in this plane's frame: (x, y, height above the plane).</summary>
-        public bool RemapToPlaneSpace(Point3d ptSample, out Point3d ptPlane)
-        {
-            var d = ptSample - Origin;
-            ptPlane = new Point3d(d * XAxis, d * YAxis, d * ZAxis);
-            return Origin.IsValid && XAxis.IsValid && YAxis.IsValid && ZAxis.IsValid;
-        }
-
-        /// <summary>Swaps X and Y and reverses Z, as Rhino does.</summary>
-        public void Flip()
-        {
-            var x = XAxis; XAxis = YAxis; YAxis = x; ZAxis = -ZAxis;
-        }
-
         public bool Transform(Transform xform)
         {
             if (!xform.IsValid) return false;
@@ -370,15 +256,11 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public bool EpsilonEquals(Plane other, double epsilon) => Origin.EpsilonEquals(other.Origin, epsilon) &&
-            XAxis.EpsilonEquals(other.XAxis, epsilon) && YAxis.EpsilonEquals(other.YAxis, epsilon) && ZAxis.EpsilonEquals(other.ZAxis, epsilon);
-
         public static bool operator ==(Plane a, Plane b) => a.Origin == b.Origin && a.XAxis == b.XAxis && a.YAxis == b.YAxis && a.ZAxis == b.ZAxis;
         public static bool operator !=(Plane a, Plane b) => !(a == b);
         public bool Equals(Plane other) => this == other;
         public override bool Equals(object? obj) => obj is Plane p && this == p;
         public override int GetHashCode() => Origin.GetHashCode() ^ (XAxis.GetHashCode() * 7) ^ (YAxis.GetHashCode() * 13) ^ (ZAxis.GetHashCode() * 31);
-        public override string ToString() => $"Origin={Origin} XAxis={XAxis}, YAxis={YAxis}, ZAxis={ZAxis}";
     }
 
     /// <summary>4x4 matrix acting on column vectors: p' = M p. a*b applies b first, then a.</summary>
@@ -420,7 +302,6 @@ namespace Rhino.Geometry
         }
 
         public static Transform Identity => new Transform(1.0);
-        public static Transform ZeroTransformation => new Transform();
         public static Transform Unset
         {
             get
@@ -441,23 +322,10 @@ namespace Rhino.Geometry
             }
         }
 
-        public bool IsIdentity => this == Identity;
-
         public static Transform Translation(double dx, double dy, double dz)
         {
             var t = Identity;
             t.M03 = dx; t.M13 = dy; t.M23 = dz;
-            return t;
-        }
-
-        public static Transform Translation(Vector3d motion) => Translation(motion.X, motion.Y, motion.Z);
-
-        /// <summary>Uniform scale about <paramref name="anchor"/>.</summary>
-        public static Transform Scale(Point3d anchor, double scaleFactor)
-        {
-            var t = Identity;
-            t.M00 = t.M11 = t.M22 = scaleFactor;
-            t.M03 = anchor.X * (1 - scaleFactor); t.M13 = anchor.Y * (1 - scaleFactor); t.M23 = anchor.Z * (1 - scaleFactor);
             return t;
         }
 
@@ -484,22 +352,6 @@ namespace Rhino.Geometry
             return t;
         }
 
-        /// <summary>Rotation about an axis through <paramref name="rotationCenter"/> taking direction <paramref name="startDirection"/> to <paramref name="endDirection"/>.</summary>
-        public static Transform Rotation(Vector3d startDirection, Vector3d endDirection, Point3d rotationCenter)
-        {
-            var a = startDirection; var b = endDirection;
-            if (!a.Unitize() || !b.Unitize()) return Unset;
-            var axis = Vector3d.CrossProduct(a, b);
-            double s = axis.Length, c = a * b;
-            if (s <= RhinoMath.ZeroTolerance)
-            {
-                if (c > 0) return Identity;
-                axis.PerpendicularTo(a);
-                return Rotation(0.0, -1.0, axis, rotationCenter);
-            }
-            return Rotation(s, c, axis, rotationCenter);
-        }
-
         /// <summary>Maps <paramref name="plane0"/> onto <paramref name="plane1"/>: a point with coordinates (u,v,w) in plane0 goes to the point (u,v,w) of plane1.</summary>
         public static Transform PlaneToPlane(Plane plane0, Plane plane1)
         {
@@ -515,9 +367,6 @@ namespace Rhino.Geometry
             return t;
         }
 
-        /// <summary>Change of basis: takes the coordinates (a,b,c) of a point in <paramref name="plane0"/> to its coordinates in <paramref name="plane1"/>.</summary>
-        public static Transform ChangeBasis(Plane plane0, Plane plane1) => PlaneToPlane(plane1, Plane.WorldXY) * PlaneToPlane(Plane.WorldXY, plane0);
-
         public static Transform Multiply(Transform a, Transform b)
         {
             var r = new Transform();
@@ -528,53 +377,6 @@ namespace Rhino.Geometry
         }
 
         public static Transform operator *(Transform a, Transform b) => Multiply(a, b);
-        public static Point3d operator *(Transform m, Point3d p) { p.Transform(m); return p; }
-        public static Vector3d operator *(Transform m, Vector3d v) { v.Transform(m); return v; }
-
-        public double Determinant
-        {
-            get
-            {
-                if (!TryLu(out _, out double det)) return 0.0;
-                return det;
-            }
-        }
-
-        public bool TryGetInverse(out Transform inverseTransform)
-        {
-            if (TryLu(out inverseTransform, out _)) return true;
-            inverseTransform = ZeroTransformation;
-            return false;
-        }
-
-        /// <summary>Gauss-Jordan elimination with partial pivoting; false for a (numerically) singular matrix.</summary>
-        private bool TryLu(out Transform inverse, out double det)
-        {
-            var a = new double[4, 8];
-            double scale = 0;
-            for (int r = 0; r < 4; r++)
-                for (int c = 0; c < 4; c++) { a[r, c] = this[r, c]; a[r, c + 4] = r == c ? 1 : 0; scale = Math.Max(scale, Math.Abs(a[r, c])); }
-            inverse = ZeroTransformation; det = 0;
-            if (!IsValid || scale == 0) return false;
-            det = 1;
-            for (int col = 0; col < 4; col++)
-            {
-                int pivot = col;
-                for (int r = col + 1; r < 4; r++) if (Math.Abs(a[r, col]) > Math.Abs(a[pivot, col])) pivot = r;
-                if (Math.Abs(a[pivot, col]) <= RhinoMath.ZeroTolerance * scale) { det = 0; return false; }
-                if (pivot != col) { det = -det; for (int c = 0; c < 8; c++) (a[col, c], a[pivot, c]) = (a[pivot, c], a[col, c]); }
-                double p = a[col, col]; det *= p;
-                for (int c = 0; c < 8; c++) a[col, c] /= p;
-                for (int r = 0; r < 4; r++)
-                {
-                    if (r == col || a[r, col] == 0) continue;
-                    double f = a[r, col];
-                    for (int c = 0; c < 8; c++) a[r, c] -= f * a[col, c];
-                }
-            }
-            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) inverse[r, c] = a[r, c + 4];
-            return true;
-        }
 
         public static bool operator ==(Transform a, Transform b)
         {
@@ -604,66 +406,26 @@ namespace Rhino.Geometry
 
         public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
 
-        public static Interval Unset => new Interval(RhinoMath.UnsetValue, RhinoMath.UnsetValue);
-
-        public double this[int index]
-        {
-            get => index switch { 0 => T0, 1 => T1, _ => throw new IndexOutOfRangeException() };
-            set { if (index == 0) T0 = value; else if (index == 1) T1 = value; else throw new IndexOutOfRangeException(); }
-        }
-
         public double Length => T1 - T0;
         public double Min => Math.Min(T0, T1);
         public double Max => Math.Max(T0, T1);
         public double Mid => T0 == T1 ? T0 : 0.5 * (T0 + T1);
         public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
         public bool IsIncreasing => IsValid && T0 < T1;
-        public bool IsDecreasing => IsValid && T0 > T1;
-        public bool IsSingleton => IsValid && T0 == T1;
 
         /// <summary>Parameter at a normalized position: 0 gives T0, 1 gives T1.</summary>
         public double ParameterAt(double normalizedParameter) =>
             RhinoMath.IsValidDouble(normalizedParameter) ? (1.0 - normalizedParameter) * T0 + normalizedParameter * T1 : RhinoMath.UnsetValue;
 
-        /// <summary>Normalized position of <paramref name="intervalParameter"/>: T0 gives 0, T1 gives 1.</summary>
-        public double NormalizedParameterAt(double intervalParameter)
-        {
-            if (!RhinoMath.IsValidDouble(intervalParameter)) return RhinoMath.UnsetValue;
-            if (T0 == T1) return intervalParameter == T0 ? 0.0 : RhinoMath.UnsetValue;
-            return (intervalParameter - T0) / (T1 - T0);
-        }
-
         public bool IncludesParameter(double t) => IncludesParameter(t, false);
         public bool IncludesParameter(double t, bool strict) =>
             RhinoMath.IsValidDouble(t) && IsValid && (strict ? Min < t && t < Max : Min <= t && t <= Max);
-
-        public bool IncludesInterval(Interval interval) => IncludesParameter(interval.T0) && IncludesParameter(interval.T1);
-
-        public void Swap() { double t = T0; T0 = T1; T1 = t; }
-        public void Reverse() { double t = T0; T0 = -T1; T1 = -t; }
-        public bool MakeIncreasing()
-        {
-            if (!IsValid) return false;
-            if (T0 > T1) Swap();
-            return T0 < T1;
-        }
-
-        public static Interval FromUnion(Interval a, Interval b) => !a.IsValid ? b : !b.IsValid ? a : new Interval(Math.Min(a.Min, b.Min), Math.Max(a.Max, b.Max));
-        public static Interval FromIntersection(Interval a, Interval b)
-        {
-            if (!a.IsValid || !b.IsValid) return Unset;
-            double lo = Math.Max(a.Min, b.Min), hi = Math.Min(a.Max, b.Max);
-            return lo <= hi ? new Interval(lo, hi) : Unset;
-        }
-
-        public bool EpsilonEquals(Interval other, double epsilon) => Math.Abs(T0 - other.T0) <= epsilon && Math.Abs(T1 - other.T1) <= epsilon;
 
         public static bool operator ==(Interval a, Interval b) => a.T0 == b.T0 && a.T1 == b.T1;
         public static bool operator !=(Interval a, Interval b) => !(a == b);
         public bool Equals(Interval other) => this == other;
         public override bool Equals(object? obj) => obj is Interval i && this == i;
         public override int GetHashCode() => T0.GetHashCode() ^ (T1.GetHashCode() * 397);
-        public override string ToString() => ValueFormat.Join(T0, T1);
     }
 
     public struct BoundingBox
@@ -672,8 +434,6 @@ namespace Rhino.Geometry
         public Point3d Max { get; set; }
 
         public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
-        public BoundingBox(double minX, double minY, double minZ, double maxX, double maxY, double maxZ)
-            : this(new Point3d(minX, minY, minZ), new Point3d(maxX, maxY, maxZ)) { }
 
         public BoundingBox(IEnumerable<Point3d> points)
         {
@@ -684,20 +444,10 @@ namespace Rhino.Geometry
 
         /// <summary>The invalid box: Min (1,1,1) above Max (-1,-1,-1).</summary>
         public static BoundingBox Empty => new BoundingBox(new Point3d(1, 1, 1), new Point3d(-1, -1, -1));
-        public static BoundingBox Unset => new BoundingBox(Point3d.Unset, Point3d.Unset);
 
         public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
         public Point3d Center => 0.5 * (Min + Max);
         public Vector3d Diagonal => Max - Min;
-        public double Area
-        {
-            get
-            {
-                if (!IsValid) return 0;
-                var d = Diagonal;
-                return 2 * (d.X * d.Y + d.Y * d.Z + d.Z * d.X);
-            }
-        }
 
         public void Union(BoundingBox other)
         {
@@ -712,9 +462,6 @@ namespace Rhino.Geometry
             if (!point.IsValid) return;
             Union(new BoundingBox(point, point));
         }
-
-        public static BoundingBox Union(BoundingBox a, BoundingBox b) { a.Union(b); return a; }
-        public static BoundingBox Union(BoundingBox box, Point3d point) { box.Union(point); return box; }
 
         /// <summary>The common part of two boxes; Empty (invalid) when either is invalid or they do not overlap. Touching boxes give a flat box.</summary>
         public static BoundingBox Intersection(BoundingBox a, BoundingBox b)
@@ -733,43 +480,6 @@ namespace Rhino.Geometry
             Min = new Point3d(Min.X - xAmount, Min.Y - yAmount, Min.Z - zAmount);
             Max = new Point3d(Max.X + xAmount, Max.Y + yAmount, Max.Z + zAmount);
         }
-
-        public bool Contains(Point3d point) => Contains(point, false);
-        public bool Contains(Point3d point, bool strict)
-        {
-            if (!IsValid || !point.IsValid) return false;
-            return strict
-                ? Min.X < point.X && point.X < Max.X && Min.Y < point.Y && point.Y < Max.Y && Min.Z < point.Z && point.Z < Max.Z
-                : Min.X <= point.X && point.X <= Max.X && Min.Y <= point.Y && point.Y <= Max.Y && Min.Z <= point.Z && point.Z <= Max.Z;
-        }
-
-        public bool Contains(BoundingBox box) => box.IsValid && Contains(box.Min) && Contains(box.Max);
-
-        public Point3d ClosestPoint(Point3d point) => new Point3d(
-            Math.Max(Min.X, Math.Min(Max.X, point.X)), Math.Max(Min.Y, Math.Min(Max.Y, point.Y)), Math.Max(Min.Z, Math.Min(Max.Z, point.Z)));
-
-        /// <summary>The 8 corners: bottom (Min.Z) counter-clockwise from Min, then the top in the same order.</summary>
-        public Point3d[] GetCorners()
-        {
-            Point3d a = Min, b = Max;
-            return new[]
-            {
-                new Point3d(a.X, a.Y, a.Z), new Point3d(b.X, a.Y, a.Z), new Point3d(b.X, b.Y, a.Z), new Point3d(a.X, b.Y, a.Z),
-                new Point3d(a.X, a.Y, b.Z), new Point3d(b.X, a.Y, b.Z), new Point3d(b.X, b.Y, b.Z), new Point3d(a.X, b.Y, b.Z),
-            };
-        }
-
-        /// <summary>Replaces the box by the bounding box of its transformed corners.</summary>
-        public bool Transform(Transform xform)
-        {
-            if (!IsValid || !xform.IsValid) return false;
-            var corners = GetCorners();
-            for (int i = 0; i < corners.Length; i++) corners[i].Transform(xform);
-            this = new BoundingBox(corners);
-            return IsValid;
-        }
-
-        public override string ToString() => Min + " - " + Max;
     }
 
     /// <summary>Invariant "a,b,c" formatting, as Rhino prints its value types.</summary>
