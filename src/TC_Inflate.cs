@@ -168,7 +168,7 @@ namespace TabbyCat
             int[][] facesIdx = MeshTrianglesAsIndexArray(m);
 
             foreach (int[] f in facesIdx)
-                _goals.Add(_pressureGoal = Helpers.InflateSolverGoals.PressureTriangle(ptArray, f[0], f[1], f[2], pressure));
+                _goals.Add(Helpers.InflateSolverGoals.PressureTriangle(ptArray, f[0], f[1], f[2], pressure));
 
             HashSet<int> anchorIdxSet = new HashSet<int>();
 

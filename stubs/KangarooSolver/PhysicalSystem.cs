@@ -13,7 +13,7 @@ namespace KangarooSolver
         void Calculate(Point3d[] positions);
     }
 
-    /// <summary>Base of the goals here: PPos holds the points a goal without PIndex is matched to (nearest particles).</summary>
+    /// <summary>Base of the goals here: Move and Weighting are sized to PIndex.</summary>
     public abstract class GoalObject : IGoal
     {
         private int[]? pIndex;
@@ -26,7 +26,6 @@ namespace KangarooSolver
 
         public Vector3d[] Move { get; private set; } = new Vector3d[0];
         public double[] Weighting { get; private set; } = new double[0];
-        internal Point3d[]? PPos;
 
         public abstract void Calculate(Point3d[] positions);
     }
@@ -36,15 +35,8 @@ namespace KangarooSolver
     public class PhysicalSystem
     {
         private readonly List<Point3d> positions = new List<Point3d>();
-        private readonly List<double> masses = new List<double>();
 
-        /// <summary>Steps taken, the largest particle move of the last step, and whether it was below the step's threshold.</summary>
-        internal int Iterations;
-        internal double LastMaxMove = double.PositiveInfinity;
-        internal bool Converged;
-
-        public void AddParticle(Point3d position, double mass) { positions.Add(position); masses.Add(mass); }
-        public int ParticleCount => positions.Count;
+        public void AddParticle(Point3d position, double mass) => positions.Add(position);
         public Point3d GetPosition(int index) => positions[index];
         public Point3d[] GetPositionArray() => positions.ToArray();
 
@@ -53,11 +45,7 @@ namespace KangarooSolver
             var p = positions.ToArray();
             foreach (var g in goals)
             {
-                if (g.PIndex == null)
-                {
-                    if (g is GoalObject { PPos: { } pts }) g.PIndex = pts.Select(pt => Nearest(p, pt)).ToArray();
-                    else throw new InvalidOperationException($"{g.GetType().Name} goal has no particle indices.");
-                }
+                if (g.PIndex == null) throw new InvalidOperationException($"{g.GetType().Name} goal has no particle indices.");
                 if (g.PIndex.Any(i => i < 0 || i >= p.Length))
                     throw new IndexOutOfRangeException($"{g.GetType().Name} goal refers to a particle that does not exist.");
             }
@@ -80,29 +68,11 @@ namespace KangarooSolver
                     else { sum[idx[k]] += move * w; weight[idx[k]] += w; }
                 }
             }
-            double maxMove = 0;
             for (int i = 0; i < p.Length; i++)
             {
                 var move = pins[i] > 0 ? pinSum[i] / pins[i] : weight[i] > 0 ? sum[i] / weight[i] : Vector3d.Zero;
                 positions[i] = p[i] + move;
-                maxMove = Math.Max(maxMove, move.Length);
             }
-            Iterations++;
-            LastMaxMove = maxMove;
-            Converged = maxMove < threshold;
-        }
-
-        private static int Nearest(Point3d[] p, Point3d point)
-        {
-            int best = -1;
-            double bestD = double.MaxValue;
-            for (int i = 0; i < p.Length; i++)
-            {
-                double d = p[i].DistanceToSquared(point);
-                if (d < bestD) { bestD = d; best = i; }
-            }
-            if (best < 0) throw new InvalidOperationException("The system has no particles to attach a goal to.");
-            return best;
         }
     }
 }

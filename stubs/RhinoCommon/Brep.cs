@@ -35,7 +35,6 @@ namespace Rhino.Geometry
             LoopData = FaceData.SelectMany(f => f.LoopList).ToList();
             TrimData = LoopData.SelectMany(l => l.TrimList).ToList();
             for (int i = 0; i < FaceData.Count; i++) { FaceData[i].Index = i; FaceData[i].Owner = this; FaceData[i].Touch(); }
-            for (int i = 0; i < LoopData.Count; i++) LoopData[i].Index = i;
             for (int i = 0; i < TrimData.Count; i++) TrimData[i].Index = i;
             for (int i = 0; i < EdgeData.Count; i++) { EdgeData[i].Index = i; EdgeData[i].Owner = this; }
         }

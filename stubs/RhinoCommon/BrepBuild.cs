@@ -317,12 +317,7 @@ namespace Rhino.Geometry
             if (brep == null || brep.FaceData.Count == 0) return null;
             double area = 0;
             foreach (var f in brep.FaceData)
-            {
-                double a = 0;
-                foreach (var loop in f.UvLoops())
-                    for (int i = 0; i + 1 < loop.Count; i++) a += loop[i].X * loop[i + 1].Y - loop[i + 1].X * loop[i].Y;
-                area += Math.Abs(a) / 2 * f.S.Scale;
-            }
+                area += Math.Abs(f.UvLoops().Sum(l => PlanarRegions.SignedArea(l.Select(p => new NetTopologySuite.Geometries.Coordinate(p.X, p.Y)).ToList()))) * f.S.Scale;
             return new AreaMassProperties { Area = area };
         }
 

@@ -9,10 +9,10 @@ namespace Rhino.Geometry
         public MeshFace(int a, int b, int c) : this(a, b, c, c) { }
         public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
 
-        public int A { get; set; }
-        public int B { get; set; }
-        public int C { get; set; }
-        public int D { get; set; }
+        public int A { get; }
+        public int B { get; }
+        public int C { get; }
+        public int D { get; }
         public bool IsTriangle => C == D;
         public bool IsQuad => C != D;
 

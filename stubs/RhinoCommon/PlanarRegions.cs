@@ -89,7 +89,7 @@ namespace Rhino.Geometry
             return ring.ToArray();
         }
 
-        /// <summary>Twice the signed area of a ring (positive when counter-clockwise).</summary>
+        /// <summary>The signed area of a ring (positive when counter-clockwise).</summary>
         internal static double SignedArea(IList<Coordinate> ring)
         {
             double a = 0;
