@@ -1,4 +1,5 @@
 // Stand-in for RhinoCommon (McNeel): making Breps (planar regions, planar Booleans, joins, lofts, boxes, cylinders) and their areas. Own code, not the real SDK. See README.
+using NetTopologySuite.Geometries;
 using NetTopologySuite.Operation.Overlay;
 using NetTopologySuite.Operation.OverlayNG;
 using NtsGeometry = NetTopologySuite.Geometries.Geometry;
@@ -159,7 +160,7 @@ namespace Rhino.Geometry
         {
             var list = breps.Where(b => b != null).ToList();
             if (list.Count == 0) return null;
-            try { return FromRegion(Clean(OverlayNGRobust.Union(list.Select(b => Region(b, plane)).ToList()), tolerance), plane).ToArray(); }
+            try { return FromRegion(Clean(UnaryUnionNG.Union(PlanarRegions.Factory.BuildGeometry(list.Select(b => Region(b, plane)).ToList()), new PrecisionModel(1 / tolerance)), tolerance), plane).ToArray(); }
             catch (Exception) { return null; }
         }
 

@@ -122,6 +122,39 @@ public class UnrollTests
     }
 
     [Fact]
+    public void SlantedFacePrismGivesOneCutOutlineThatPassesFabricationCheck()
+    {
+        var unroll = Host.Solve("Unroll Plus", (0, Prism()));
+        var sheet = unroll.Values<Brep>(0).Single();
+        var tabs = Host.Create("Seam Aware Tabs");
+        GH_Component.Connect(unroll, 0, tabs, 0);
+        GH_Component.Connect(unroll, 11, tabs, 1);
+        tabs.Solve();
+        var cut = tabs.Values<Curve>(2).Single();
+        Assert.True(cut.IsClosed);
+        double regions = tabs.Values<Curve>(6).Sum(r => Area(Brep.CreatePlanarBreps(r, 0.001)!.Single()));
+        Assert.Equal(Area(sheet) + regions, Area(Brep.CreatePlanarBreps(cut, 0.001)!.Single()), 2);
+        Assert.Equal(4 + tabs.Values<Curve>(7).Count, tabs.Values<Curve>(3).Count);
+        var check = Host.Create("Fabrication Check");
+        GH_Component.Connect(tabs, 2, check, 0);
+        GH_Component.Connect(tabs, 3, check, 1);
+        GH_Component.Connect(tabs, 6, check, 2);
+        check.Solve();
+        Assert.Equal(new[] { true }, check.Values<bool>(0));
+    }
+
+    /// <summary>A closed right triangular prism: legs 60 and 40, height 25, five planar faces joined.</summary>
+    internal static Brep Prism()
+    {
+        Point3d[] t = { new(0, 0, 0), new(60, 0, 0), new(0, 40, 0) };
+        Point3d Up(Point3d p) => p + new Vector3d(0, 0, 25);
+        var loops = new List<Point3d[]> { new[] { t[0], t[2], t[1], t[0] }, new[] { Up(t[0]), Up(t[1]), Up(t[2]), Up(t[0]) } };
+        for (int i = 0; i < 3; i++) loops.Add(new[] { t[i], t[(i + 1) % 3], Up(t[(i + 1) % 3]), Up(t[i]), t[i] });
+        var faces = loops.Select(l => Brep.CreatePlanarBreps(new PolylineCurve(l), 0.001)![0]);
+        return Brep.JoinBreps(faces, 0.001)!.Single();
+    }
+
+    [Fact]
     public void AutomaticSidesMoveATabOffAClashingSideAndNeedContextAndUnrollTabEdges()
     {
         Point3d P(double x, double y, double z = 0) => new(x, y, z);
