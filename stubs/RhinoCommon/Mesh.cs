@@ -1,4 +1,5 @@
 // Stand-in for RhinoCommon (McNeel): meshes, their vertex/face/normal/topology lists, Brep meshing and mesh volume. Own code, not the real SDK. See README.
+using NetTopologySuite.Geometries;
 using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry
@@ -266,62 +267,185 @@ namespace Rhino.Geometry
             return Tri(f.A, f.B, f.C) + (f.IsQuad ? Tri(f.A, f.C, f.D) : 0);
         }
 
-        /// <summary>One mesh per Brep face: a (u,v) grid over the face's domain, keeping the cells whose centre is on the face,
-        /// quads facing the way of the face's outward normal.</summary>
+        /// <summary>One mesh per Brep face: an untrimmed face is a (u,v) grid of quads; a trimmed face is triangulated inside
+        /// its trims through points along each edge that every face beside that edge uses, with the grid's nodes inside.
+        /// Faces face the way of the face's outward normal.</summary>
         public static Mesh[]? CreateFromBrep(Brep brep, MeshingParameters meshingParameters)
         {
             var mp = meshingParameters ?? MeshingParameters.Default;
+            var grids = brep.FaceData.ToDictionary(f => f, f => FaceGrid.Of(f, mp));
             var result = new List<Mesh>();
             foreach (var face in brep.Faces)
             {
-                var m = MeshBrepFace(face, mp);
+                var g = grids[face];
+                var m = g == null ? null : g.Trimmed ? MeshTrimmedFace(face, g, grids) : MeshGridFace(face, g);
                 if (m != null) result.Add(m);
             }
             return result.Count > 0 ? result.ToArray() : null;
         }
 
-        private static Mesh? MeshBrepFace(BrepFace face, MeshingParameters mp)
+        /// <summary>How a face is divided: grid counts, the kept cells, whether trims cut the grid, and whether the grid runs against the face.</summary>
+        private sealed class FaceGrid
         {
-            Interval du = face.Domain(0), dv = face.Domain(1);
-            var box = face.GetBoundingBox(true);
-            double size = box.IsValid ? box.Diagonal.Length : 0;
-            if (!(size > 0)) return null;
-            bool planar = face.TryGetPlane(out var plane, 1e-6 * size);
-            double tol = mp.RelativeChord * size;
-            int nu, nv;
-            if (planar) nu = nv = mp.PlanarCells;
-            else
+            internal Interval Du, Dv;
+            internal int Nu, Nv;
+            internal List<(int, int)> Cells = null!;
+            internal bool Trimmed, Reverse;
+
+            internal double U(int i) => Du.ParameterAt((double)i / Nu);
+            internal double V(int j) => Dv.ParameterAt((double)j / Nv);
+
+            internal static FaceGrid? Of(BrepFace face, MeshingParameters mp)
             {
-                nu = Divisions(face, du, dv, true, tol, mp);
-                nv = Divisions(face, du, dv, false, tol, mp);
+                Interval du = face.Domain(0), dv = face.Domain(1);
+                var box = face.GetBoundingBox(true);
+                double size = box.IsValid ? box.Diagonal.Length : 0;
+                if (!(size > 0)) return null;
+                bool planar = face.TryGetPlane(out var plane, 1e-6 * size);
+                double tol = mp.RelativeChord * size;
+                int nu, nv;
+                if (planar) nu = nv = mp.PlanarCells;
+                else
+                {
+                    nu = Divisions(face, du, dv, true, tol, mp);
+                    nv = Divisions(face, du, dv, false, tol, mp);
+                }
+                var cells = KeptCells(face, du, dv, nu, nv, out bool trimmed);
+                if (trimmed)
+                {
+                    // Trimmed face: its nodes inside the trims are at least this fine.
+                    nu = Math.Max(nu, mp.TrimmedCells); nv = Math.Max(nv, mp.TrimmedCells);
+                }
+                // Orientation: the grid runs along u x v; it is reversed where the face's outward normal points the other way.
+                double um = du.ParameterAt(0.5), vm = dv.ParameterAt(0.5), hu = du.Length / (4.0 * nu), hv = dv.Length / (4.0 * nv);
+                var su = face.PointAt(um + hu, vm) - face.PointAt(um - hu, vm);
+                var sv = face.PointAt(um, vm + hv) - face.PointAt(um, vm - hv);
+                bool reverse = Vector3d.CrossProduct(su, sv) * (planar ? plane.Normal : face.NormalAt(um, vm)) < 0;
+                return new FaceGrid { Du = du, Dv = dv, Nu = nu, Nv = nv, Cells = cells, Trimmed = trimmed, Reverse = reverse };
             }
-            var cells = KeptCells(face, du, dv, nu, nv, out bool trimmed);
-            if (trimmed && nu < mp.TrimmedCells && nv < mp.TrimmedCells)
-            {
-                // Trimmed face: a finer grid follows the trim outline more closely.
-                nu = Math.Max(nu, mp.TrimmedCells); nv = Math.Max(nv, mp.TrimmedCells);
-                cells = KeptCells(face, du, dv, nu, nv, out _);
-            }
-            if (cells.Count == 0) return null;
-            // Orientation: the grid runs along u x v; it is reversed where the face's outward normal points the other way.
-            double um = du.ParameterAt(0.5), vm = dv.ParameterAt(0.5), hu = du.Length / (4.0 * nu), hv = dv.Length / (4.0 * nv);
-            var su = face.PointAt(um + hu, vm) - face.PointAt(um - hu, vm);
-            var sv = face.PointAt(um, vm + hv) - face.PointAt(um, vm - hv);
-            bool reverse = Vector3d.CrossProduct(su, sv) * (planar ? plane.Normal : face.NormalAt(um, vm)) < 0;
+
+            /// <summary>Metric size of the coarser side of a cell.</summary>
+            internal double Cell(BrepFace face) => Math.Max(Du.Length * face.S.Scale / Nu, Dv.Length / Nv);
+        }
+
+        private static Mesh MeshGridFace(BrepFace face, FaceGrid g)
+        {
+            int nu = g.Nu;
             var m = new Mesh();
-            var index = new int[(nu + 1) * (nv + 1)];
+            var index = new int[(nu + 1) * (g.Nv + 1)];
             for (int i = 0; i < index.Length; i++) index[i] = -1;
             int Vertex(int i, int j)
             {
                 int k = j * (nu + 1) + i;
-                if (index[k] < 0) index[k] = m.Vertices.Add(face.PointAt(du.ParameterAt((double)i / nu), dv.ParameterAt((double)j / nv)));
+                if (index[k] < 0) index[k] = m.Vertices.Add(face.PointAt(g.U(i), g.V(j)));
                 return index[k];
             }
-            foreach (var (i, j) in cells)
+            foreach (var (i, j) in g.Cells)
             {
                 int a = Vertex(i, j), b = Vertex(i + 1, j), c = Vertex(i + 1, j + 1), d = Vertex(i, j + 1);
-                if (reverse) m.Faces.AddFace(a, d, c, b); else m.Faces.AddFace(a, b, c, d);
+                if (g.Reverse) m.Faces.AddFace(a, d, c, b); else m.Faces.AddFace(a, b, c, d);
             }
+            m.Normals.ComputeNormals();
+            return m;
+        }
+
+        /// <summary>Points along an edge, start to end, that both faces beside it mesh through: a grid face's own boundary
+        /// nodes on the edge where one is beside it, else the edge's points with each span cut finer than the neighbours' cells.</summary>
+        private static List<Point3d> EdgePoints(BrepEdge edge, IDictionary<BrepFace, FaceGrid?> grids)
+        {
+            foreach (var t in edge.TrimList)
+            {
+                var g = grids[t.FaceRef];
+                if (g == null || g.Trimmed) continue;
+                double tol = 0.25 * Math.Min(g.Du.Length * t.FaceRef.S.Scale / g.Nu, g.Dv.Length / g.Nv);
+                var nodes = new List<(double S, Point3d P)>();
+                for (int j = 0; j <= g.Nv; j++)
+                    for (int i = 0; i <= g.Nu; i++)
+                    {
+                        if (i > 0 && i < g.Nu && j > 0 && j < g.Nv) continue;
+                        var p = t.FaceRef.PointAt(g.U(i), g.V(j));
+                        edge.ClosestPoint(p, out double s);
+                        if (edge.PointAt(s).DistanceTo(p) <= tol && !nodes.Any(n => n.P.DistanceTo(p) <= CoincidenceTolerance)) nodes.Add((s, p));
+                    }
+                var along = nodes.OrderBy(n => n.S).Select(n => n.P).ToList();
+                if (edge.IsClosed && along.Count > 0) along.Add(along[0]);
+                return along;
+            }
+            double h = edge.TrimList.Select(t => grids[t.FaceRef]?.Cell(t.FaceRef) ?? double.MaxValue).Min();
+            var pts = new List<Point3d> { edge.P[0] };
+            for (int i = 1; i < edge.P.Count; i++)
+            {
+                Point3d a = edge.P[i - 1], b = edge.P[i];
+                int n = Math.Max(1, (int)Math.Ceiling(a.DistanceTo(b) / h));
+                for (int k = 1; k <= n; k++) pts.Add(k == n ? b : a + (b - a) * ((double)k / n));
+            }
+            return pts;
+        }
+
+        /// <summary>A trimmed face as the Delaunay triangles, inside its trims, of the points along its edges and of the grid
+        /// nodes inside, clear of the trims; nodes beside a trim span that no triangle has as a side are dropped until all are.</summary>
+        private static Mesh? MeshTrimmedFace(BrepFace face, FaceGrid g, IDictionary<BrepFace, FaceGrid?> grids)
+        {
+            double k = face.S.Scale, cell = g.Cell(face);
+            var at = new Dictionary<Coordinate, Point3d>();
+            var spans = new List<(Coordinate A, Coordinate B)>();
+            foreach (var trim in face.LoopList.SelectMany(l => l.TrimList))
+            {
+                var pts = EdgePoints(trim.EdgeRef, grids);
+                if (trim.Rev) pts.Reverse();
+                Coordinate? last = null;
+                foreach (var p in pts)
+                {
+                    face.ClosestPoint(p, out double u, out double v);
+                    var c = new Coordinate(u * k, v);
+                    if (!at.ContainsKey(c)) at[c] = p;
+                    if (last != null && !last.Equals2D(c)) spans.Add((last, c));
+                    last = c;
+                }
+            }
+            var nodes = new List<Coordinate>();
+            for (int j = 1; j < g.Nv; j++)
+                for (int i = 1; i < g.Nu; i++)
+                {
+                    double u = g.U(i), v = g.V(j);
+                    if (face.Relation(u, v, 0.5 * cell) != PointFaceRelation.Interior) continue;
+                    var c = new Coordinate(u * k, v);
+                    at[c] = face.PointAt(u, v);
+                    nodes.Add(c);
+                }
+            NetTopologySuite.Geometries.Geometry triangles;
+            while (true)
+            {
+                var builder = new NetTopologySuite.Triangulate.DelaunayTriangulationBuilder();
+                builder.SetSites(spans.Select(s => s.A).Concat(nodes).ToList());
+                triangles = builder.GetTriangles(PlanarRegions.Factory);
+                var sides = new HashSet<(Coordinate, Coordinate)>();
+                for (int t = 0; t < triangles.NumGeometries; t++)
+                {
+                    var c = triangles.GetGeometryN(t).Coordinates;
+                    for (int e = 0; e < 3; e++) { sides.Add((c[e], c[e + 1])); sides.Add((c[e + 1], c[e])); }
+                }
+                var missing = spans.Where(s => !sides.Contains(s)).ToList();
+                int before = nodes.Count;
+                nodes.RemoveAll(c => missing.Any(s => c.Distance(new Coordinate((s.A.X + s.B.X) / 2, (s.A.Y + s.B.Y) / 2)) <= 0.5 * s.A.Distance(s.B)));
+                if (nodes.Count == before) break;
+            }
+            var m = new Mesh();
+            var index = new Dictionary<Coordinate, int>();
+            int Vertex(Coordinate c)
+            {
+                if (!index.TryGetValue(c, out int i)) index[c] = i = m.Vertices.Add(at[c]);
+                return i;
+            }
+            for (int t = 0; t < triangles.NumGeometries; t++)
+            {
+                var c = triangles.GetGeometryN(t).Coordinates;
+                double area = (c[1].X - c[0].X) * (c[2].Y - c[0].Y) - (c[2].X - c[0].X) * (c[1].Y - c[0].Y);
+                if (Math.Abs(area) <= 1e-12 * cell * cell || face.Relation((c[0].X + c[1].X + c[2].X) / (3 * k), (c[0].Y + c[1].Y + c[2].Y) / 3, 0) != PointFaceRelation.Interior) continue;
+                int a = Vertex(c[0]), b = Vertex(c[1]), d = Vertex(c[2]);
+                m.Faces.AddFace((area > 0) != g.Reverse ? new MeshFace(a, b, d) : new MeshFace(a, d, b));
+            }
+            if (m.Faces.Count == 0) return null;
             m.Normals.ComputeNormals();
             return m;
         }

@@ -111,4 +111,14 @@ public class InflatableTests
         inflate.Solve();
         Assert.Equal(volume, VolumeMassProperties.Compute(inflate.Values<Mesh>(0).Single())!.Volume, 6);
     }
+
+    [Fact]
+    public void InflateMeshesATrimmedPrismClosedAndBlowsItUp()
+    {
+        var inflate = Host.Solve("TC Inflate", (0, UnrollTests.Prism()), (1, 0.5), (4, 40));
+        var mesh = inflate.Values<Mesh>(0).Single();
+        Assert.True(mesh.IsClosed);
+        Assert.Empty(inflate.Values<Curve>(1));
+        Assert.True(VolumeMassProperties.Compute(mesh)!.Volume > 30000);
+    }
 }
