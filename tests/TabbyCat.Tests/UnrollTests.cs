@@ -14,6 +14,27 @@ public class UnrollTests
 
     private static double Area(Brep brep) => AreaMassProperties.Compute(brep)!.Area;
 
+    /// <summary>Seam Aware Tabs on Unroll Plus' Sheets and Tab edges, defaults otherwise.</summary>
+    private static GH_Component Tabs(GH_Component unroll)
+    {
+        var tabs = Host.Create("Seam Aware Tabs");
+        GH_Component.Connect(unroll, 0, tabs, 0);
+        GH_Component.Connect(unroll, 11, tabs, 1);
+        tabs.Solve();
+        return tabs;
+    }
+
+    /// <summary>Fabrication Check on Seam Aware Tabs' Cut outline, Fold lines and Tab regions.</summary>
+    private static GH_Component Check(GH_Component tabs)
+    {
+        var check = Host.Create("Fabrication Check");
+        GH_Component.Connect(tabs, 2, check, 0);
+        GH_Component.Connect(tabs, 3, check, 1);
+        GH_Component.Connect(tabs, 6, check, 2);
+        check.Solve();
+        return check;
+    }
+
     [Fact]
     public void ExamplePanelsGivesBoxArcPairAndOpenCylinder()
     {
@@ -100,10 +121,7 @@ public class UnrollTests
     public void SeamAwareTabsBuildsTabsCutAndFoldsThatPassFabricationCheck()
     {
         var unroll = Unroll(0);
-        var tabs = Host.Create("Seam Aware Tabs");
-        GH_Component.Connect(unroll, 0, tabs, 0);
-        GH_Component.Connect(unroll, 11, tabs, 1);
-        tabs.Solve();
+        var tabs = Tabs(unroll);
         Assert.Equal(7, tabs.Values<Curve>(0).Count);
         Assert.Equal("7 owning edges; 7 tab outlines.", tabs.Values<string>(1).Single());
         var cut = tabs.Values<Curve>(2).Single();
@@ -113,12 +131,7 @@ public class UnrollTests
         Assert.True(tabs.Values<Curve>(4).Count > 12);
         Assert.Equal(7, tabs.Values<Curve>(6).Count);
         Assert.Equal(7, tabs.Values<Curve>(7).Count);
-        var check = Host.Create("Fabrication Check");
-        GH_Component.Connect(tabs, 2, check, 0);
-        GH_Component.Connect(tabs, 3, check, 1);
-        GH_Component.Connect(tabs, 6, check, 2);
-        check.Solve();
-        Assert.Equal(new[] { true }, check.Values<bool>(0));
+        Assert.Equal(new[] { true }, Check(tabs).Values<bool>(0));
     }
 
     [Fact]
@@ -126,21 +139,13 @@ public class UnrollTests
     {
         var unroll = Host.Solve("Unroll Plus", (0, Prism()));
         var sheet = unroll.Values<Brep>(0).Single();
-        var tabs = Host.Create("Seam Aware Tabs");
-        GH_Component.Connect(unroll, 0, tabs, 0);
-        GH_Component.Connect(unroll, 11, tabs, 1);
-        tabs.Solve();
+        var tabs = Tabs(unroll);
         var cut = tabs.Values<Curve>(2).Single();
         Assert.True(cut.IsClosed);
         double regions = tabs.Values<Curve>(6).Sum(r => Area(Brep.CreatePlanarBreps(r, 0.001)!.Single()));
         Assert.Equal(Area(sheet) + regions, Area(Brep.CreatePlanarBreps(cut, 0.001)!.Single()), 2);
         Assert.Equal(4 + tabs.Values<Curve>(7).Count, tabs.Values<Curve>(3).Count);
-        var check = Host.Create("Fabrication Check");
-        GH_Component.Connect(tabs, 2, check, 0);
-        GH_Component.Connect(tabs, 3, check, 1);
-        GH_Component.Connect(tabs, 6, check, 2);
-        check.Solve();
-        Assert.Equal(new[] { true }, check.Values<bool>(0));
+        Assert.Equal(new[] { true }, Check(tabs).Values<bool>(0));
     }
 
     /// <summary>A closed right triangular prism: legs 60 and 40, height 25, five planar faces joined.</summary>
