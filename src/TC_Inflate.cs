@@ -306,7 +306,7 @@ namespace TabbyCat
         private static IEnumerable<int> NakedVertexIndices(Mesh m)
         {
             var naked = new HashSet<int>();
-            var polylines = m.GetNakedEdges();
+            var polylines = m.GetNakedEdges() ?? new Polyline[0];
             foreach (var pl in polylines)
             {
                 foreach (var p in pl)
@@ -340,7 +340,7 @@ namespace TabbyCat
         private static List<Curve> MeshBoundaryPolylines(Mesh m)
         {
             List<Curve> curves = new List<Curve>();
-            var polys = m.GetNakedEdges();
+            var polys = m.GetNakedEdges() ?? new Polyline[0];
             foreach (var pl in polys)
                 curves.Add(pl.ToPolylineCurve());
             return curves;

@@ -380,7 +380,7 @@ namespace TabbyCat
 
                 if (fixB)
                 {
-                    var polys = M.GetNakedEdges();
+                    var polys = M.GetNakedEdges() ?? new Polyline[0];
                     foreach (var pl in polys)
                         foreach (var pt in pl)
                         {
@@ -407,7 +407,7 @@ namespace TabbyCat
                 da.SetDataList(1, verts);
 
                 var boundary = new List<Curve>();
-                foreach (var pl in M.GetNakedEdges()) boundary.Add(pl.ToPolylineCurve());
+                foreach (var pl in M.GetNakedEdges() ?? new Polyline[0]) boundary.Add(pl.ToPolylineCurve());
                 da.SetDataList(2, boundary);
 
                 string log = $"Goals:{goals.Count}  | Springs:{springs}  | Anchors:{anchorSet.Count}  | V:{M.Vertices.Count} F:{M.Faces.Count}" + (M.IsClosed ? "" : "  (Mesh NOT closed)");

@@ -198,8 +198,8 @@ namespace Rhino.Geometry
         }
 
         /// <summary>Chains of the edges used by one face only, as polylines through topology vertices
-        /// (closed chains repeat their first point); running the way their faces run. Empty where there are none.</summary>
-        public Polyline[] GetNakedEdges()
+        /// (closed chains repeat their first point); running the way their faces run. Null where there are none, as Rhino answers.</summary>
+        public Polyline[]? GetNakedEdges()
         {
             var t = Topology;
             var naked = Enumerable.Range(0, t.Edges.Count).Where(e => t.EdgeFaces[e].Count == 1).ToList();
@@ -242,7 +242,7 @@ namespace Rhino.Geometry
                 if (!t.FaceEdges(t.EdgeFaces[first][0]).Any(x => x.Edge == first && x.From == chain[0])) chain.Reverse();
                 result.Add(new Polyline(chain.Select(v => t.Position[v])));
             }
-            return result.ToArray();
+            return result.Count == 0 ? null : result.ToArray();
         }
 
         public override bool Transform(Transform xform)
