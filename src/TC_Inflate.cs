@@ -25,6 +25,7 @@ namespace TabbyCat
         private double _prevWeld = double.NaN;
         private double _prevTargetH = double.NaN;
         private int _prevAnchorHash = 0;
+        private object _prevGeo;
 
         public TC_Inflate()
           : base("TC Inflate", "TC_Inflate",
@@ -83,6 +84,7 @@ namespace TabbyCat
 
                 bool needsRebuild =
                     (!_initialized || reset) ||
+                    !ReferenceEquals(geoObj, _prevGeo) ||
                     !AlmostEqual(pressure, _prevPressure) ||
                     !AlmostEqual(kL, _prevkL) ||
                     fixBoundary != _prevFixBoundary ||
@@ -111,6 +113,7 @@ namespace TabbyCat
                     _prevWeld = weldAngle;
                     _prevTargetH = targetH;
                     _prevAnchorHash = anchorHash;
+                    _prevGeo = geoObj;
                 }
 
                 if (_ps == null || _goals == null)
@@ -161,7 +164,9 @@ namespace TabbyCat
                 Point3d pa = m.TopologyVertices[a];
                 Point3d pb = m.TopologyVertices[b];
                 double rest = pa.DistanceTo(pb);
-                _goals.Add(new LengthMultiple(a, b, rest, kL));
+                foreach (int va in m.TopologyVertices.MeshVertexIndices(a))
+                    foreach (int vb in m.TopologyVertices.MeshVertexIndices(b))
+                        _goals.Add(new LengthMultiple(va, vb, rest, kL));
             }
 
             Point3d[] ptArray = MeshVerticesAsPoint3dArray(m);
@@ -353,6 +358,7 @@ namespace TabbyCat
             for (int pass = 0; pass < 3; pass++)
             {
                 List<Point3d> toAdd = new List<Point3d>();
+                List<int> toSplit = new List<int>();
                 Rhino.Geometry.Collections.MeshTopologyEdgeList eds = m.TopologyEdges;
                 for (int i = 0; i < eds.Count; i++)
                 {
@@ -364,12 +370,13 @@ namespace TabbyCat
                     {
                         Point3d mid = 0.5 * (a + b);
                         toAdd.Add(mid);
+                        toSplit.Add(i);
                     }
                 }
                 if (toAdd.Count == 0) break;
 
-                foreach (var p in toAdd)
-                    m.Vertices.Add(p);
+                for (int k = 0; k < toAdd.Count; k++)
+                    eds.SplitEdge(toSplit[k], toAdd[k]);
 
                 m.Compact();
             }

@@ -110,6 +110,24 @@ public class InflatableTests
         inflate.SetInput(5, true);
         inflate.Solve();
         Assert.Equal(volume, VolumeMassProperties.Compute(inflate.Values<Mesh>(0).Single())!.Volume, 6);
+
+        inflate.SetInput(5, false);
+        inflate.SetInput(0, UnrollTests.Prism());
+        inflate.Solve();
+        var prism = Host.Solve("TC Inflate", (0, UnrollTests.Prism()), (1, 1.0), (4, 100), (6, corners)).Values<Mesh>(0).Single();
+        Assert.Equal(VolumeMassProperties.Compute(prism)!.Volume, VolumeMassProperties.Compute(inflate.Values<Mesh>(0).Single())!.Volume, 6);
+    }
+
+    [Fact]
+    public void InflateKeepsAPartlyWeldedBoxInOnePieceAndRefinesLongEdges()
+    {
+        var box = Host.Solve("Example Panels", (0, 0)).Values<Brep>(0).Single();
+        var unwelded = Host.Solve("TC Inflate", (0, box), (1, 1.0), (4, 100), (7, 30.0)).Values<Mesh>(0).Single();
+        Assert.InRange(unwelded.GetBoundingBox(true).Diagonal.Length, 54, 150);
+
+        var refined = Host.Solve("TC Inflate", (0, box), (4, 1), (8, 6.0)).Values<Mesh>(0).Single();
+        Assert.Equal((302, 600), (refined.Vertices.Count, refined.Faces.Count));
+        Assert.True(refined.IsClosed);
     }
 
     [Fact]
