@@ -107,7 +107,7 @@ namespace TabbyCat
             for (int i = 0; i <= toothCount; i++)
             {
                 double tNorm = Math.Max(0.0, Math.Min(1.0, (start + i * B) / len));
-                double param = edge.Domain.ParameterAt(tNorm);
+                edge.NormalizedLengthParameter(tNorm, out double param);
                 alongPts.Add(edge.PointAt(param));
             }
 
