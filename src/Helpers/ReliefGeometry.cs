@@ -27,7 +27,7 @@ public static class ReliefGeometry
             }
             }finally{foreach(var c in segments)c.Dispose();}
         }
-        var allowance=result.Cut.Select(c=>c.DuplicateCurve()).ToList(); var allowanceMaterial=Brep.CreatePlanarBreps(result.Cut,tolerance); if(allowanceMaterial==null||allowanceMaterial.Length!=1)throw new ArgumentException("Cannot form the allowance material for relief cuts.");
+        var allowance=result.Cut.Select(c=>c.DuplicateCurve()).ToList(); var allowanceMaterial=Brep.CreatePlanarBreps(result.Cut,tolerance); if(allowanceMaterial==null||allowanceMaterial.Length!=1){foreach(var c in allowance)c.Dispose();if(allowanceMaterial!=null)foreach(var b in allowanceMaterial)b.Dispose();throw new ArgumentException("Cannot form the allowance material for relief cuts.");}
         Brep material=allowanceMaterial[0]; int performed=0;
         try{
         if(mouthWidth>tolerance&&depth>tolerance)foreach(var point in positions){

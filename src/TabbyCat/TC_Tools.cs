@@ -147,6 +147,7 @@ namespace TabbyCat
                     for (int i = 0; i < n; i++)
                     {
                         double s = Ld * (i + 0.5);
+                        if (s > targetL) s = 0.5 * targetL;
                         var p1 = new Point3d(s, 0, 0);
                         var p2 = new Point3d(s, depth, 0);
                         notches.Add(new Line(p1, p2).ToNurbsCurve());

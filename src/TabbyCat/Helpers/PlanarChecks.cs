@@ -135,14 +135,15 @@ public static class PlanarChecks
     {
         var parameters = new List<double> { curve.Domain.T0, curve.Domain.T1 };
         foreach (var loop in loops)
-        foreach (
-            var intersection in Intersection.CurveCurve(
+        using (
+            var intersections = Intersection.CurveCurve(
                 curve,
                 loop,
                 tolerance,
                 tolerance
             )
         )
+        foreach (var intersection in intersections)
         {
             parameters.Add(intersection.ParameterA);
             if (intersection.IsOverlap)
