@@ -119,7 +119,7 @@ public class InflatableTests
     }
 
     [Fact]
-    public void InflateKeepsAPartlyWeldedBoxInOnePieceAndRefinesLongEdges()
+    public void InflateSpringsHoldAPartlyWeldedBoxAndRefineSplitsLongEdges()
     {
         var box = Host.Solve("Example Panels", (0, 0)).Values<Brep>(0).Single();
         var unwelded = Host.Solve("TC Inflate", (0, box), (1, 1.0), (4, 100), (7, 30.0)).Values<Mesh>(0).Single();
