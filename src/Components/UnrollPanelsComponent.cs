@@ -10,7 +10,7 @@ using TabbyCat.Helpers;
 
 namespace TabbyCat;
 
-public class UnrollPanelsComponent : TabbyCat.AnnotationPreviewComponent
+public class UnrollPanelsComponent : AnnotationPreviewComponent
 {
     public UnrollPanelsComponent()
         : base("Unroll Plus", "Unroll+", "Unroll a joined developable Brep into connected panel groups, preserving seam IDs. Keep/Split use source edge indices. Automatic connections avoid panel overlaps.", "TabbyCat", "Tabs", true)
@@ -93,7 +93,7 @@ public class UnrollPanelsComponent : TabbyCat.AnnotationPreviewComponent
             double tolerance = Rhino.RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 1e-3;
             double registrationSize = 1.0; da.GetData(8, ref registrationSize);
             var result = UnrollGeometry.Generate(model, keep, split, auto, gap, tolerance, registrationSize);
-            var requiredGeometry = result.Groups.SelectMany(g => g.Sides)
+            var teethEdges = result.Groups.SelectMany(g => g.Sides)
                 .GroupBy(s => s.EdgeId)
                 .Where(pair => !model.Edges[pair.Key].IsLinear(tolerance) || pair.Any(side => !side.Curve.IsLinear(tolerance)))
                 .Select(pair => pair.Key).ToHashSet();
@@ -149,8 +149,8 @@ public class UnrollPanelsComponent : TabbyCat.AnnotationPreviewComponent
                     side.Curve.SetUserString("TabbyCat.SourceFace", side.FaceId.ToString());
                     side.Curve.SetUserString("TabbyCat.SourceSide", side.SideId.ToString());
                     side.Curve.SetUserString("TabbyCat.State", state);
-                    side.Curve.SetUserString("TabbyCat.RequiresTeeth", requiredGeometry.Contains(side.EdgeId) ? "true" : "false");
-                    bool owner = tabOwners.TryGetValue(side.EdgeId, out var o) && o.Item1 == side.FaceId && o.Item2 == side.SideId;
+                    side.Curve.SetUserString("TabbyCat.RequiresTeeth", teethEdges.Contains(side.EdgeId) ? "true" : "false");
+                    bool owner = tabOwners.TryGetValue(side.EdgeId, out var o) && o.FaceId == side.FaceId && o.SideId == side.SideId;
                     side.Curve.SetUserString("TabbyCat.TabOwner", owner ? "true" : "false");
                     side.Curve.SetUserString("TabbyCat.TabPinned", flip.Contains(side.EdgeId) ? "true" : "false");
                     if (owner)
@@ -189,7 +189,7 @@ public class UnrollPanelsComponent : TabbyCat.AnnotationPreviewComponent
                     ids.Append(new GH_Integer(side.EdgeId), path);
                     faces.Append(new GH_Integer(side.FaceId), path);
                     states.Append(new GH_String(state), path);
-                    labels.Append(new GH_TextDot(new TextDot($"{id} / F{side.FaceId} / S{side.SideId} ({state}{(tabOwners.TryGetValue(side.EdgeId, out var owner) && owner.Item1 == side.FaceId && owner.Item2 == side.SideId ? ", TAB" : "")})", side.LabelPoint)), path);
+                    labels.Append(new GH_TextDot(new TextDot($"{id} / F{side.FaceId} / S{side.SideId} ({state}{(tabOwners.TryGetValue(side.EdgeId, out var owner) && owner.FaceId == side.FaceId && owner.SideId == side.SideId ? ", TAB" : "")})", side.LabelPoint)), path);
                 }
             }
             da.SetDataTree(0, sheets); da.SetDataTree(1, edges); da.SetDataTree(2, ids); da.SetDataTree(3, faces); da.SetDataTree(4, states); da.SetDataTree(5, labels);

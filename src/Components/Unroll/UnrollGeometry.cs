@@ -55,16 +55,16 @@ public static class UnrollGeometry {
     for(int i=0;i<model.Faces.Count;i++) groups.Add(i,FlattenFace(model,i,tolerance,registrationSize));
     var sets=new UnrollTopology.Sets(model.Faces.Count);
     foreach(var seam in candidates) {
-      int A=sets.Find(seam.A),B=sets.Find(seam.B);
-      if(A==B) {
+      int rootA=sets.Find(seam.A),rootB=sets.Find(seam.B);
+      if(rootA==rootB) {
         result.Report.Add($"E{seam.Id}: split to open a connection loop.");
         continue;
       }
       string reason;
-      if(TryConnect(groups[A],groups[B],seam.Id,tolerance,out reason)) {
-        sets.Join(A,B);
-        int root=sets.Find(A);
-        var joined=groups[A];groups.Remove(A);groups.Remove(B);groups.Add(root,joined);
+      if(TryConnect(groups[rootA],groups[rootB],seam.Id,tolerance,out reason)) {
+        sets.Join(rootA,rootB);
+        int root=sets.Find(rootA);
+        var joined=groups[rootA];groups.Remove(rootA);groups.Remove(rootB);groups.Add(root,joined);
         result.Kept.Add(seam.Id);
       } else if(keep.Contains(seam.Id)) throw new ArgumentException($"Cannot keep E{seam.Id}: {reason} Remove it from Keep or change the surrounding seams.");
       else result.Report.Add($"E{seam.Id}: split — {reason}");
@@ -101,7 +101,7 @@ public static class UnrollGeometry {
       var unroller=new Unroller(panel){ExplodeOutput=false,AbsoluteTolerance=tolerance,RelativeTolerance=.001};
       var curves=edges.Select(id=>model.Edges[id].DuplicateCurve()).ToArray();
       var dots=new List<TextDot>();
-      foreach(var curve in curves) foreach(double f in new[]{.13,.47,.83}) dots.Add(new TextDot("mapping",AtLength(curve,f)));
+      foreach(var curve in curves) foreach(double f in PeriodicSeams.Fractions) dots.Add(new TextDot("mapping",AtLength(curve,f)));
       var probes=PeriodicSeams.AddProbes(model,faceId,closing,dots,tolerance);
       unroller.AddFollowingGeometry(curves);unroller.AddFollowingGeometry(dots);
       var panels=unroller.PerformUnroll(out var output,out _,out var outDots);
@@ -110,27 +110,27 @@ public static class UnrollGeometry {
       if(!flat.Faces[0].TryGetPlane(out var plane,tolerance)) throw new ArgumentException($"Unrolled F{faceId} is not planar within document tolerance.");
       using var before=AreaMassProperties.Compute(panel);using var after=AreaMassProperties.Compute(flat);
       if(before is null || after is null || before.Area<=tolerance*tolerance || Math.Abs(before.Area-after.Area)>Math.Max(tolerance*tolerance,before.Area*1e-3)) throw new ArgumentException($"F{faceId} changed area by more than 0.1% when unrolled. Check developability.");
-      var owner=output.GroupBy(c=>unroller.FollowingGeometryIndex(c)).ToDictionary(g=>g.Key,g=>g.ToArray());
-      var dKey=outDots.GroupBy(d=>unroller.FollowingGeometryIndex(d)).ToDictionary(g=>g.Key,g=>g.ToArray());
-      var group2=new Group{Sheet=flat};group2.Faces.Add(faceId);
+      var piecesByEdge=output.GroupBy(c=>unroller.FollowingGeometryIndex(c)).ToDictionary(g=>g.Key,g=>g.ToArray());
+      var dotsByIndex=outDots.GroupBy(d=>unroller.FollowingGeometryIndex(d)).ToDictionary(g=>g.Key,g=>g.ToArray());
+      var unrolledGroup=new Group{Sheet=flat};unrolledGroup.Faces.Add(faceId);
       for(int i=0;i<edges.Length;i++) {
-        if(!owner.TryGetValue(i,out var pieces) || pieces.Length!=1) throw new ArgumentException($"Cannot map E{edges[i]} on F{faceId} uniquely through the unroll. Split or repair this face first.");
-        var stations=Enumerable.Range(0,3).Select(j=>dKey.TryGetValue(i*3+j,out var d)?d.Select(x=>x.Point).ToArray():Array.Empty<Point3d>()).ToArray();
+        if(!piecesByEdge.TryGetValue(i,out var pieces) || pieces.Length!=1) throw new ArgumentException($"Cannot map E{edges[i]} on F{faceId} uniquely through the unroll. Split or repair this face first.");
+        var stations=Enumerable.Range(0,3).Select(j=>dotsByIndex.TryGetValue(i*3+j,out var d)?d.Select(x=>x.Point).ToArray():Array.Empty<Point3d>()).ToArray();
         var points=ResolveReferencePoints(pieces[0],stations,tolerance,$"E{edges[i]} / F{faceId}");
         if(Math.Abs(pieces[0].GetLength()-curves[i].GetLength())>Math.Max(tolerance,curves[i].GetLength()*1e-3)) throw new ArgumentException($"E{edges[i]} on F{faceId} changed length by more than tolerance during unroll.");
         var side=new Side{EdgeId=edges[i],FaceId=faceId,SideId=model.Edges[edges[i]].TrimIndices().First(t=>model.Trims[t].Face.FaceIndex==faceId),Curve=pieces[0],Markers=points,LabelPoint=LabelLocation(flat,pieces[0],plane,tolerance)};
         if(registrationSize>0) try{side.RegistrationMarks.AddRange(PatternGeometry.Registration(flat,side.Curve,points,registrationSize,tolerance));}catch(ArgumentException e){side.RegistrationError=e.Message;}
-        group2.Sides.Add(side);
+        unrolledGroup.Sides.Add(side);
       }
       foreach(var probe in probes) {
-        Curve curve=PeriodicSeams.Map(probe,flat,dKey,model.Edges[probe.EdgeId].GetLength(),group2.Sides.Select(s=>s.Curve),tolerance);
+        Curve curve=PeriodicSeams.Map(probe,flat,dotsByIndex,model.Edges[probe.EdgeId].GetLength(),unrolledGroup.Sides.Select(s=>s.Curve),tolerance);
         var markers=PeriodicSeams.Fractions.Select(f=>AtLength(curve,f)).ToArray();
         var side=new Side{EdgeId=probe.EdgeId,FaceId=faceId,SideId=probe.TrimId,Curve=curve,Markers=markers,LabelPoint=LabelLocation(flat,curve,plane,tolerance)};
         if(registrationSize>0) try{side.RegistrationMarks.AddRange(PatternGeometry.Registration(flat,curve,markers,registrationSize,tolerance));}catch(ArgumentException e){side.RegistrationError=e.Message;}
-        group2.Sides.Add(side);
+        unrolledGroup.Sides.Add(side);
       }
-      group2.Move(Transform.PlaneToPlane(plane,Plane.WorldXY));
-      return group2;
+      unrolledGroup.Move(Transform.PlaneToPlane(plane,Plane.WorldXY));
+      return unrolledGroup;
     }
   }
   public static Point3d[] ResolveReferencePoints(Curve edge,Point3d[][] stations,double tolerance,string context) {
