@@ -45,7 +45,7 @@ namespace TabbyCat.Helpers
             var marks = new List<Mark>();
             if (size == 0.0) return marks;
             if (edge.IsClosed) throw new ArgumentException("Split a closed seam into open spans before adding registration marks.");
-            if (centers.Length != 3 || !panel.Faces[0].TryGetPlane(out var C, tolerance))
+            if (centers.Length != 3 || !panel.Faces[0].TryGetPlane(out var plane, tolerance))
                 throw new ArgumentException("Missing registration correspondence.");
             var t = centers.Select(p =>
             {
@@ -54,7 +54,7 @@ namespace TabbyCat.Helpers
                 return q;
             }).ToArray();
             var direction = t[2] > t[0] ? 1 : -1;
-            var L = Boundaries(panel);
+            var boundaries = Boundaries(panel);
             try
             {
                 for (var station = 0; station < 3; station++)
@@ -67,10 +67,10 @@ namespace TabbyCat.Helpers
                             !edge.LengthParameter(wanted, out var q))
                             throw new ArgumentException("Seam is too short for registration spacing.");
                         var point = edge.PointAt(q);
-                        if (!TryInward(panel, edge, point, C, tolerance, out var inward))
+                        if (!TryInward(panel, edge, point, plane, tolerance, out var inward))
                             throw new ArgumentException("Cannot determine the panel side for a registration tick.");
                         var tick = new LineCurve(point, point + inward * size);
-                        if (!PlanarChecks.CurveInMaterial(tick, L, C, tolerance))
+                        if (!PlanarChecks.CurveInMaterial(tick, boundaries, plane, tolerance))
                         {
                             tick.Dispose();
                             throw new ArgumentException("Registration tick would leave its panel.");
@@ -87,7 +87,7 @@ namespace TabbyCat.Helpers
             }
             finally
             {
-                foreach (var curve in L) curve.Dispose();
+                foreach (var curve in boundaries) curve.Dispose();
             }
         }
 
@@ -140,7 +140,7 @@ namespace TabbyCat.Helpers
                 if (!curve.IsClosed || Intersection.CurveSelf(curve, tolerance).Count > 0)
                     throw new ArgumentException("Pattern boundary is open or self-intersecting.");
                 using var region = PlanarChecks.Region(curve, tolerance);
-                using var centroid = AreaMassProperties.Compute(region);
+                using var regionProperties = AreaMassProperties.Compute(region);
                 var outer = loop.LoopType == BrepLoopType.Outer;
                 Curve outward = null;
                 foreach (var signed in new[] { width, -width })
@@ -159,13 +159,13 @@ namespace TabbyCat.Helpers
                                     out _, out _, out _, out var minimum, out _, out _) ||
                                 minimum < width - tolerance) continue;
                             using var candidateRegion = PlanarChecks.Region(candidate, tolerance);
-                            using var candidateCentroid = AreaMassProperties.Compute(candidateRegion);
-                            if (centroid is null || candidateCentroid is null) continue;
-                            if (outer ? candidateCentroid.Area <= centroid.Area : candidateCentroid.Area >= centroid.Area)
+                            using var candidateProperties = AreaMassProperties.Compute(candidateRegion);
+                            if (regionProperties is null || candidateProperties is null) continue;
+                            if (outer ? candidateProperties.Area <= regionProperties.Area : candidateProperties.Area >= regionProperties.Area)
                                 continue;
                             var overlap = PlanarChecks.Overlap(region, candidateRegion, plane, tolerance);
-                            if (Math.Abs(overlap - (outer ? centroid.Area : candidateCentroid.Area)) >
-                                Math.Max(tolerance * tolerance, centroid.Area * 1e-8)) continue;
+                            if (Math.Abs(overlap - (outer ? regionProperties.Area : candidateProperties.Area)) >
+                                Math.Max(tolerance * tolerance, regionProperties.Area * 1e-8)) continue;
                             if (outward is not null) throw new ArgumentException("Offset direction is ambiguous.");
                             outward = candidate;
                             keep = true;
@@ -224,15 +224,15 @@ namespace TabbyCat.Helpers
                     result.Report.Add("Nip skipped: no corresponding allowance boundary found.");
                     continue;
                 }
-                var stitchHit = hits[0];
-                var available = stitchHit.DistanceTo(input) - bridge;
+                var cutHit = hits[0];
+                var available = cutHit.DistanceTo(input) - bridge;
                 var cutDepth = Math.Min(depth, available);
                 if (cutDepth <= tolerance)
                 {
                     result.Report.Add("Nip skipped: insufficient clearance to stitch line.");
                     continue;
                 }
-                var nip = new LineCurve(stitchHit, stitchHit + inward * cutDepth);
+                var nip = new LineCurve(cutHit, cutHit + inward * cutDepth);
                 var escapes = result.Stitch.Any(c => Intersection.CurveCurve(nip, c, tolerance, tolerance).Count > 0);
                 double clearance = double.MaxValue;
                 foreach (var edge in result.Stitch) if (Curve.GetDistancesBetweenCurves(nip, edge, tolerance * 0.1, out _, out _, out _, out var minimum, out _, out _)) clearance = Math.Min(clearance, minimum); else clearance = 0.0;

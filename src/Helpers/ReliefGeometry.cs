@@ -46,7 +46,7 @@ public static class ReliefGeometry
             using var tri=new PolylineCurve(new[]{tip,left,right,tip});using var triBrep=PlanarChecks.Region(tri,tolerance);var intersection=Brep.CreatePlanarIntersection(material,triBrep,sewingPlane,tolerance);
             if(intersection==null)throw new ArgumentException("Rhino could not verify a relief cut.");bool valid=intersection.Length==1;var inbound=new List<Curve>();
             try{
-            foreach(var b2 in intersection)inbound.AddRange(PatternGeometry.Boundaries(b2));if(valid){using var ia=AreaMassProperties.Compute(intersection[0]);valid=ia!=null&&ia.Area>tolerance*tolerance&&PlanarChecks.Overlap(panel,intersection[0],sewingPlane,tolerance)<=tolerance*tolerance;}
+            foreach(var piece in intersection)inbound.AddRange(PatternGeometry.Boundaries(piece));if(valid){using var intersectionArea=AreaMassProperties.Compute(intersection[0]);valid=intersectionArea!=null&&intersectionArea.Area>tolerance*tolerance&&PlanarChecks.Overlap(panel,intersection[0],sewingPlane,tolerance)<=tolerance*tolerance;}
             foreach(var curve in inbound)foreach(var stitch in result.Stitch){double d;if(!Curve.GetDistancesBetweenCurves(curve,stitch,tolerance*.1,out _,out _,out _,out d,out _,out _)||d<bridge-tolerance)valid=false;}
             foreach(var curve in inbound)foreach(var prior in result.ReliefRegions){if(Intersection.CurveCurve(curve,prior,tolerance,tolerance).Count>0||prior.Contains(curve.PointAtStart,sewingPlane,tolerance)==PointContainment.Inside||curve.Contains(prior.PointAtStart,sewingPlane,tolerance)==PointContainment.Inside)valid=false;}
             if(!valid){result.Report.Add($"Relief at {point} skipped: insufficient clearance or overlapping relief.");continue;}

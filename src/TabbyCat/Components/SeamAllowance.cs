@@ -37,12 +37,12 @@ p.AddCurveParameter("Separate slits","Slits","Legacy slit cuts ONLY when Relief 
 p.AddTextParameter("Report","Log","Relief counts and skipped relief/tick locations.",GH_ParamAccess.tree);
 p.AddCurveParameter("Removed relief regions","Relief","Closed removed-material regions for inspection ONLY. Already included in Cut outlines; do not export as extra toolpaths.",GH_ParamAccess.tree);
 p.AddCurveParameter("Match ticks","Match","Optional pinning marks in the allowance. Route to Engraving/printing, not cutting. Preview follows the annotation toggle.",GH_ParamAccess.tree);
-if(p[4] is IGH_PreviewObject rr)rr.Hidden=true;}
+if(p[4] is IGH_PreviewObject preview)preview.Hidden=true;}
 protected override void SolveInstance(IGH_DataAccess da)
 {if(!da.GetDataTree(0,out GH_Structure<GH_Brep> faces))return;
 da.GetDataTree(2,out GH_Structure<GH_Point> nips);da.GetDataTree(8,out GH_Structure<GH_Point> alignment);
-double depth=4,spacing=10,tickLength=2;
-da.GetData(6,ref depth);da.GetData(7,ref spacing);da.GetData(9,ref tickLength);
+double reliefWidth=4,spacing=10,tickLength=2;
+da.GetData(6,ref reliefWidth);da.GetData(7,ref spacing);da.GetData(9,ref tickLength);
 double allowance=10,nipDepth=2,clearance=1;bool round=true;da.GetData(1,ref allowance);da.GetData(3,ref nipDepth);da.GetData(4,ref clearance);da.GetData(5,ref round);
 GH_Structure<GH_Curve> cut=new(),stitch=new(),nipTree=new();GH_Structure<GH_String> reportTree=new();
 GH_Structure<GH_Curve> relief=new(),ticks=new();
@@ -61,9 +61,9 @@ if(nips!=null&&nips.PathExists(path))foreach(var pt in nips.get_Branch(path)){if
 double tolerance=RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance??.001;
 List<Point3d> alignPoints=new();
 if(alignment!=null&&alignment.PathExists(path))foreach(var pt in alignment.get_Branch(path)){if(pt==null||!pt.IsValid)throw new ArgumentException("Invalid alignment point.");alignPoints.Add(pt.Value);}
-if(!double.IsFinite(depth)||depth<0||(depth>0&&depth<=tolerance))throw new ArgumentException("Relief width must be zero (legacy slit) or greater than tolerance.");
-var geometry=PatternGeometry.Allowance(face.Value,allowance,depth==0?nip:Array.Empty<Point3d>(),nipDepth,clearance,round,tolerance);
-ReliefGeometry.Apply(face.Value,geometry,nip,nipDepth,clearance,depth,spacing,alignPoints,tickLength,tolerance);
+if(!double.IsFinite(reliefWidth)||reliefWidth<0||(reliefWidth>0&&reliefWidth<=tolerance))throw new ArgumentException("Relief width must be zero (legacy slit) or greater than tolerance.");
+var geometry=PatternGeometry.Allowance(face.Value,allowance,reliefWidth==0?nip:Array.Empty<Point3d>(),nipDepth,clearance,round,tolerance);
+ReliefGeometry.Apply(face.Value,geometry,nip,nipDepth,clearance,reliefWidth,spacing,alignPoints,tickLength,tolerance);
 foreach(Curve curve in geometry.ReliefRegions)relief.Append(new GH_Curve(curve),path);
 foreach(Curve tick in geometry.AlignmentTicks)ticks.Append(new GH_Curve(tick),path);
 foreach(Curve curve in geometry.Cut)cut.Append(new GH_Curve(curve),path);
