@@ -42,8 +42,7 @@ public class SheetLayoutComponent : GH_Component
     protected override void SolveInstance(IGH_DataAccess da)
     {
         if (!da.GetDataTree(0, out GH_Structure<GH_Curve> tree)) return;
-        GH_Structure<GH_Curve>? markTree = null;
-        da.GetDataTree(9, out markTree);
+        da.GetDataTree(9, out GH_Structure<GH_Curve>? markTree);
         double width = 600, height = 400, margin = 10, gap = 5;
         bool rotate = false;
         da.GetData(1, ref width); da.GetData(2, ref height); da.GetData(3, ref margin); da.GetData(4, ref gap); da.GetData(5, ref rotate);
@@ -57,7 +56,7 @@ public class SheetLayoutComponent : GH_Component
                     if (markTree.get_Branch(path).Count > 0 && (!tree.PathExists(path) || tree.get_Branch(path).Count == 0))
                         throw new ArgumentException($"Marks at {path} have no matching part. Preserve Unroll tree paths; do not flatten labels separately.");
             var boxes = new Dictionary<int, BoundingBox>();
-            var parts = new List<Helpers.ShelfPacking.Part>();
+            var parts = new List<ShelfPacking.Part>();
             for (int i = 0; i < tree.PathCount; i++)
             {
                 var union = BoundingBox.Empty;
@@ -76,7 +75,7 @@ public class SheetLayoutComponent : GH_Component
                         if (Math.Abs(box.Min.Z) > tol || Math.Abs(box.Max.Z) > tol) throw new ArgumentException("Marks must lie on World XY, like their parts.");
                         union.Union(box);
                     }
-                if (union.IsValid) { boxes.Add(i, union); parts.Add(new Helpers.ShelfPacking.Part(i, union.Max.X - union.Min.X, union.Max.Y - union.Min.Y)); }
+                if (union.IsValid) { boxes.Add(i, union); parts.Add(new ShelfPacking.Part(i, union.Max.X - union.Min.X, union.Max.Y - union.Min.Y)); }
             }
             var checkCurves = new List<Curve>();
             var checkBox = BoundingBox.Empty;
@@ -85,12 +84,12 @@ public class SheetLayoutComponent : GH_Component
             {
                 var units = Rhino.RhinoDoc.ActiveDoc?.ModelUnitSystem;
                 if (!units.HasValue || units.Value == Rhino.UnitSystem.None || units.Value == Rhino.UnitSystem.CustomUnits) throw new ArgumentException("Set named Rhino document units before generating a physical calibration scale.");
-                checkCurves = Helpers.CalibrationGeometry.Create(checkLength, checkHeight, units.Value.ToString(), tol);
+                checkCurves = CalibrationGeometry.Create(checkLength, checkHeight, units.Value.ToString(), tol);
                 foreach (var c in checkCurves) checkBox.Union(c.GetBoundingBox(true));
                 if (checkBox.Max.X - checkBox.Min.X > width - 2 * margin) throw new ArgumentException("Calibration square/label does not fit the stock width. Reduce calibration length or text height.");
                 checkBand = checkBox.Max.Y - checkBox.Min.Y + Math.Max(gap, tol * 4);
             }
-            var placements = Helpers.ShelfPacking.Pack(parts, width, height - checkBand, margin, gap, rotate);
+            var placements = ShelfPacking.Pack(parts, width, height - checkBand, margin, gap, rotate);
             var outTree = new GH_Structure<GH_Curve>(); var xTree = new GH_Structure<GH_Transform>(); var idTree = new GH_Structure<GH_Integer>();
             var markOut = new GH_Structure<GH_Curve>();
             foreach (var p in placements)

@@ -215,7 +215,7 @@ namespace TabbyCat
             double L,            // TabLength
             double W,            // TabWidth (abs mm or % per tab)
             double B,            // Bevel
-            int targetCount,     // <-- your N: user-requested number of tabs
+            int targetCount,     // user-requested number of tabs
             bool widthIsPct,     // interpret W as %
             bool fitCount,       // reduce count if needed
             List<Polyline> outTabs)

@@ -165,18 +165,18 @@ namespace TabbyCat
                         Curve[] curves = text.Explode();
                         if (curves == null || curves.Length == 0)
                         { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Could not create text outlines; outputs withheld."); return; }
-                        Transform x = Transform.PlaneToPlane(Plane.WorldXY, plane);
+                        Transform placement = Transform.PlaneToPlane(Plane.WorldXY, plane);
                         if (CenterOnCurve)
                         {
-                            BoundingBox text_bounds = BoundingBox.Empty;
-                            foreach (Curve c in curves) text_bounds.Union(c.GetBoundingBox(true));
-                            if (!text_bounds.IsValid)
+                            BoundingBox textBounds = BoundingBox.Empty;
+                            foreach (Curve c in curves) textBounds.Union(c.GetBoundingBox(true));
+                            if (!textBounds.IsValid)
                             { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Invalid text bounds."); return; }
-                            x *= Transform.Translation(-text_bounds.Center.X, -text_bounds.Center.Y, 0);
+                            placement *= Transform.Translation(-textBounds.Center.X, -textBounds.Center.Y, 0);
                         }
                         foreach (Curve c in curves)
                         {
-                            if (!c.Transform(x))
+                            if (!c.Transform(placement))
                             { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Could not place text outlines."); return; }
                             c.SetUserString("TabbyCat.Operation", "Engrave");
                             output.Append(new GH_Curve(c), path);

@@ -55,18 +55,16 @@ namespace TabbyCat
 
         protected override void SolveInstance(IGH_DataAccess da)
         {
-            var sheets = new GH_Structure<GH_Brep>();
-            if (!da.GetDataTree(0, out sheets)) return;
-            var edges = new GH_Structure<GH_Curve>();
-            da.GetDataTree(1, out edges);
+            if (!da.GetDataTree(0, out GH_Structure<GH_Brep> sheets)) return;
+            da.GetDataTree(1, out GH_Structure<GH_Curve> edges);
             if (edges == null) edges = new GH_Structure<GH_Curve>();
-            double tabLength = 5, width = 10, bevel = 2, dashLength = 2, dashGap = 1, agCorner = 0, minSize = 1;
+            double tabLength = 5, width = 10, bevel = 2, dashLength = 2, dashGap = 1, cornerClearance = 0, minSize = 1;
             int count = 1;
             bool widthPercent = false, fitCount = true, autoSide = false, repairTabs = false;
             da.GetData(2, ref tabLength); da.GetData(3, ref width); da.GetData(4, ref bevel);
             da.GetData(5, ref count); da.GetData(6, ref widthPercent); da.GetData(7, ref fitCount);
             da.GetData(8, ref dashLength); da.GetData(9, ref dashGap);
-            da.GetData(10, ref agCorner); da.GetData(11, ref repairTabs);
+            da.GetData(10, ref cornerClearance); da.GetData(11, ref repairTabs);
             da.GetData(12, ref minSize); da.GetData(14, ref autoSide);
             var outTabs = new GH_Structure<GH_Curve>(); var outCut = new GH_Structure<GH_Curve>();
             var outFold = new GH_Structure<GH_Curve>(); var outReport = new GH_Structure<GH_String>();
@@ -86,10 +84,9 @@ namespace TabbyCat
             double tolerance = Rhino.RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? .001;
             if (autoSide) {
                 try {
-                    var contextTree = new GH_Structure<GH_Curve>();
-                    if (!da.GetDataTree(13, out contextTree) || contextTree.DataCount == 0) throw new ArgumentException("Automatic sides requires Context edges from Unroll Plus.");
+                    if (!da.GetDataTree(13, out GH_Structure<GH_Curve> contextTree) || contextTree.DataCount == 0) throw new ArgumentException("Automatic sides requires Context edges from Unroll Plus.");
                     var warnings = new List<string>();
-                    var chosen = TabSideSelector.Choose(Sides(edges, sheets), Sides(contextTree, sheets), tabLength, width, bevel, count, widthPercent, fitCount, tolerance, agCorner, repairTabs, minSize, warnings);
+                    var chosen = TabSideSelector.Choose(Sides(edges, sheets), Sides(contextTree, sheets), tabLength, width, bevel, count, widthPercent, fitCount, tolerance, cornerClearance, repairTabs, minSize, warnings);
                     edges = new GH_Structure<GH_Curve>();
                     foreach (var path in sheets.Paths) { edges.EnsurePath(path); foreach (var s in chosen.FindAll(c => c.Group == path.ToString())) edges.Append(new GH_Curve(s.Edge), path); }
                     foreach (var w in warnings) { AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, w); outReport.Append(new GH_String(w), new GH_Path(-1)); }
@@ -104,7 +101,7 @@ namespace TabbyCat
                     var selectedEdges = new List<Curve>();
                     if (edges.PathExists(path)) foreach (GH_Curve item in edges.get_Branch(path)) { if (item?.Value == null) throw new ArgumentException("Tab edges contains a null curve."); selectedEdges.Add(item.Value); }
                     foreach (var edge in selectedEdges) outChosen.Append(new GH_Curve(edge), path);
-                    var result = TabGeometry.Generate(source.Value, tabLength, width, bevel, count, widthPercent, fitCount, tolerance, selectedEdges, agCorner, repairTabs, minSize);
+                    var result = TabGeometry.Generate(source.Value, tabLength, width, bevel, count, widthPercent, fitCount, tolerance, selectedEdges, cornerClearance, repairTabs, minSize);
                     if (!result.FabricationFailed) foreach (var footprint in result.Footprints) outRegions.Append(new GH_Curve(footprint), path);
                     foreach (var curve in result.Curves) outTabs.Append(new GH_Curve(curve), path);
                     foreach (var edge in selectedEdges) PreviewAnnotations.Add(new TextDot($"{edge.GetUserString("TabbyCat.Seam")} (TAB)", UnrollGeometry.AtLength(edge, .5)));

@@ -48,13 +48,13 @@ public static class FabricationGeometry
 
             foreach (var footprint in tabs.Footprints)
             {
-                var tabs_local = Brep.CreatePlanarBreps(footprint, tolerance);
-                if (tabs_local == null || tabs_local.Length != 1 || !tabs_local[0].IsValid)
+                var footprintRegions = Brep.CreatePlanarBreps(footprint, tolerance);
+                if (footprintRegions == null || footprintRegions.Length != 1 || !footprintRegions[0].IsValid)
                 {
-                    if (tabs_local != null) foreach (var b in tabs_local) b.Dispose();
+                    if (footprintRegions != null) foreach (var b in footprintRegions) b.Dispose();
                     throw new ArgumentException("Cut output unavailable: Rhino could not create a planar tab region.");
                 }
-                toolRegions.Add(tabs_local[0]);
+                toolRegions.Add(footprintRegions[0]);
             }
 
             rawRegions = toolRegions.Count == 1
@@ -113,7 +113,7 @@ public static class FabricationGeometry
 
                     if (!InsideBothSides(borders[i], sheetBase, plane, tolerance)) break;
 
-                    var slit = ((Curve)borders[i]).DuplicateCurve();
+                    var slit = borders[i].DuplicateCurve();
                     slit.SetUserString("TabbyCat.Operation", "Slit cut");
                     result.SlitCuts.Add(slit);
                     break;

@@ -82,12 +82,12 @@ internal static class PeriodicSeams
         var tangent = trim.TangentAt(t);
         var scaleX = face.Domain(0).Length;
         var scaleY = face.Domain(1).Length;
-        var unit3 = new Vector3d(-tangent.Y / scaleY, tangent.X / scaleX, 0.0);
-        if (!unit3.Unitize())
+        var normal = new Vector3d(-tangent.Y / scaleY, tangent.X / scaleX, 0.0);
+        if (!normal.Unitize())
             throw new ArgumentException(
                 "Cannot evaluate a closing seam's trim direction."
             );
-        var direction = new Vector2d(unit3.X * scaleX, unit3.Y * scaleY);
+        var direction = new Vector2d(normal.X * scaleX, normal.Y * scaleY);
         var shared = face.PointAt(reference.X, reference.Y);
 
         foreach (var side in new[] { 1.0, -1.0 })
