@@ -16,7 +16,6 @@ namespace TabbyCat
         private bool _initialized;
         private PhysicalSystem _ps;
         private List<IGoal> _goals;
-        private Pressure _pressureGoal;
 
         // param-change tracking
         private double _prevPressure = double.NaN;
@@ -152,7 +151,6 @@ namespace TabbyCat
         {
             _ps = new PhysicalSystem();
             _goals = new List<IGoal>();
-            _pressureGoal = null;
 
             for (int i = 0; i < m.Vertices.Count; i++)
                 _ps.AddParticle(m.Vertices[i], 1.0);
@@ -359,7 +357,7 @@ namespace TabbyCat
             {
                 List<Point3d> toAdd = new List<Point3d>();
                 List<int> toSplit = new List<int>();
-                Rhino.Geometry.Collections.MeshTopologyEdgeList eds = m.TopologyEdges;
+                MeshTopologyEdgeList eds = m.TopologyEdges;
                 for (int i = 0; i < eds.Count; i++)
                 {
                     Rhino.IndexPair ep = eds.GetTopologyVertices(i);

@@ -55,7 +55,7 @@ namespace TabbyCat
 
                 double tol = RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;
                 Point3d a = new Point3d(-40, 0, 0), b = new Point3d(40, 0, 0);
-                NurbsCurve aCurve = new Arc(a, new Point3d(0, 20, 0), b).ToNurbsCurve();
+                NurbsCurve seamCurve = new Arc(a, new Point3d(0, 20, 0), b).ToNurbsCurve();
                 Brep[] panels;
                 try
                 {
@@ -64,7 +64,7 @@ namespace TabbyCat
                     {
                         double y = side == 0 ? 60 : -60;
                         using var lower = new PolylineCurve(new[] { b, new Point3d(40, y, 0), new Point3d(-40, y, 0), a });
-                        Curve[] joined = Curve.JoinCurves(new Curve[] { aCurve, lower }, tol);
+                        Curve[] joined = Curve.JoinCurves(new Curve[] { seamCurve, lower }, tol);
                         if (joined == null || joined.Length != 1 || !joined[0].IsClosed)
                             throw new ArgumentException("Could not form the sample pattern boundary.");
 
@@ -75,13 +75,13 @@ namespace TabbyCat
                         panels[side] = planar[0];
                     }
 
-                    Brep[] unioned = Brep.JoinBreps(panels, tol);
+                    Brep[] joinedPanels = Brep.JoinBreps(panels, tol);
                     foreach (Brep panel in panels) panel.Dispose();
-                    if (unioned == null || unioned.Length != 1 || !unioned[0].IsValid || unioned[0].Faces.Count != 2)
+                    if (joinedPanels == null || joinedPanels.Length != 1 || !joinedPanels[0].IsValid || joinedPanels[0].Faces.Count != 2)
                         throw new ArgumentException("Could not join the curved sample seam.");
-                    da.SetData(0, unioned[0]);
+                    da.SetData(0, joinedPanels[0]);
                 }
-                finally { aCurve?.Dispose(); }
+                finally { seamCurve?.Dispose(); }
             }
             catch (Exception ex) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, ex.Message); }
         }

@@ -83,7 +83,7 @@ namespace TabbyCat
                 double notchEvery = 200.0, notchDepth = 0.0;
                 int endModeInt = 0;
                 bool preview = true;
-                double pt = 1.0;
+                double previewThickness = 1.0;
                 string prefix = "";
 
                 if (!da.GetData(0, ref EA) || EA == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Edge A is required."); return; }
@@ -98,7 +98,7 @@ namespace TabbyCat
                 da.GetData(9, ref notchDepth);
                 da.GetData(10, ref endModeInt);
                 da.GetData(11, ref preview);
-                da.GetData(12, ref pt);
+                da.GetData(12, ref previewThickness);
                 da.GetData(13, ref prefix);
 
                 var doc = Rhino.RhinoDoc.ActiveDoc;
@@ -167,7 +167,7 @@ namespace TabbyCat
                 Brep preview3d = null;
                 if (preview)
                 {
-                    preview3d = PreviewRibbonAlongEdge(EA, halfW: W * 0.5, t: pt, tol: tol);
+                    preview3d = PreviewRibbonAlongEdge(EA, halfW: W * 0.5, t: previewThickness, tol: tol);
                 }
 
                 // Outputs
@@ -221,7 +221,7 @@ namespace TabbyCat
 
         private Curve MakeEndStyle(Curve top, Curve bot, int ends, double tol)
         {
-            // Closed outline from the bottom and top edges; both end styles use square ends.
+            // Closed outline from the bottom and top edges; miter ends pull the top edge in at both ends.
             var p0 = bot.PointAtStart; var p1 = bot.PointAtEnd;
             var q0 = top.PointAtStart; var q1 = top.PointAtEnd;
 
