@@ -17,8 +17,8 @@ public static class GeometryHelpers
     }
 
     public static bool TryPickClosestDistinctPair(
-        System.Collections.Generic.IReadOnlyList<int> firstCandidates,
-        System.Collections.Generic.IReadOnlyList<int> secondCandidates,
+        IReadOnlyList<int> firstCandidates,
+        IReadOnlyList<int> secondCandidates,
         int maxInclusiveIndex,
         Func<int, int, double> distanceSquared,
         out int first,
